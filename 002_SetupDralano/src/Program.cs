@@ -1,0 +1,289 @@
+using System;
+using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using System.Diagnostics;
+using System.Net;
+using System.Reflection;
+using System.Security.AccessControl;
+
+namespace SetupDralano
+{
+    class Program
+    {
+        public static bool IsRunningAsAdministrator()
+        {
+            var wi = WindowsIdentity.GetCurrent();
+            var wp = new WindowsPrincipal(wi);
+
+            return wp.IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        private static void RunMeAsAdmin()
+        {
+            if (!IsRunningAsAdministrator())
+            {
+                // Restart program and run as admin
+                var exeName = Assembly.GetEntryAssembly().CodeBase;
+                ProcessStartInfo startInfo = new ProcessStartInfo(exeName);
+                startInfo.UseShellExecute = true;
+                startInfo.Verb = "runas";
+                Process.Start(startInfo);
+                Environment.Exit(0);
+            }
+        }
+        public static void Main()
+        {
+
+                RunMeAsAdmin();
+                Console.WriteLine("Beginning Setup......");
+                Thread.Sleep(3000);
+                Console.WriteLine("checking folders....");
+                Thread.Sleep(3000);
+
+                DirectoryInfo di1 = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
+
+                string path = di1.FullName + @"\GardaTro";
+                string tools = di1.FullName + @"\GardaTro\Eptools";
+                if (Directory.Exists(path))
+                {
+
+                }
+                else
+                {
+                    try
+                    {
+                        DirectoryInfo di = Directory.CreateDirectory(path);
+                        DirectorySecurity dSecurity = Directory.GetAccessControl(path);
+
+                        SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
+                                                                                    FileSystemRights.WriteData |
+                                                                                    FileSystemRights.AppendData |
+                                                                                    FileSystemRights.ReadExtendedAttributes |
+                                                                                    FileSystemRights.WriteExtendedAttributes |
+                                                                                    FileSystemRights.ExecuteFile |
+                                                                                    FileSystemRights.ReadAttributes |
+                                                                                    FileSystemRights.WriteAttributes |
+                                                                                    FileSystemRights.Delete |
+                                                                                    FileSystemRights.ReadPermissions |
+                                                                                    FileSystemRights.Synchronize,
+                                                                                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                                                                                    PropagationFlags.None,
+                                                                                    AccessControlType.Allow));
+                        Directory.SetAccessControl(path, dSecurity);
+
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Could not create Permission path folder . .press ENTER to exit");
+                        Console.ReadLine();
+                        return;
+                    }
+
+                }
+
+                if (Directory.Exists(path))
+                {
+
+                }
+                else
+                {
+                    try
+                    {
+                        DirectoryInfo di = Directory.CreateDirectory(path);
+                        DirectorySecurity dSecurity = Directory.GetAccessControl(path);
+                        SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
+                                                                                    FileSystemRights.WriteData |
+                                                                                    FileSystemRights.AppendData |
+                                                                                    FileSystemRights.ReadExtendedAttributes|
+                                                                                    FileSystemRights.WriteExtendedAttributes|
+                                                                                    FileSystemRights.ExecuteFile|
+                                                                                    FileSystemRights.ReadAttributes|
+                                                                                    FileSystemRights.WriteAttributes|
+                                                                                    FileSystemRights.Delete|
+                                                                                    FileSystemRights.ReadPermissions|
+                                                                                    FileSystemRights.Synchronize,
+                                                                                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                                                                                    PropagationFlags.None,
+                                                                                    AccessControlType.Allow));
+                        Directory.SetAccessControl(path, dSecurity);
+
+
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Could not create Permission path folder . .press ENTER to exit");
+                        Console.ReadLine();
+                        return;
+                    }
+                }
+                if (Directory.Exists(tools))
+                {
+
+                }
+                else
+                {
+                    try
+                    {
+                        DirectoryInfo di = Directory.CreateDirectory(tools);
+                        DirectorySecurity dSecurity = Directory.GetAccessControl(tools);
+                        SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
+                                                                                    FileSystemRights.WriteData |
+                                                                                    FileSystemRights.AppendData |
+                                                                                    FileSystemRights.ReadExtendedAttributes |
+                                                                                    FileSystemRights.WriteExtendedAttributes |
+                                                                                    FileSystemRights.ExecuteFile |
+                                                                                    FileSystemRights.ReadAttributes |
+                                                                                    FileSystemRights.WriteAttributes |
+                                                                                    FileSystemRights.Delete |
+                                                                                    FileSystemRights.ReadPermissions |
+                                                                                    FileSystemRights.Synchronize,
+                                                                                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                                                                                    PropagationFlags.None,
+                                                                                    AccessControlType.Allow));
+                        Directory.SetAccessControl(tools, dSecurity);
+
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Could not create tools path path folder . .press ENTER to exit");
+                        Console.ReadLine();
+                        return;
+                    }
+                    
+                }
+                Console.WriteLine("Creating Custom WINDOWS EVENT LOG named 'EPmiddleWare'");
+                Thread.Sleep(2000);
+                
+                string sSource;
+                string sEvent;
+                string sLog;
+
+                sSource = "GardaTro Verifone MiddlewWare";
+                sLog = "EPmiddleWare";
+                if (!EventLog.SourceExists(sSource))
+                    EventLog.CreateEventSource(sSource, sLog);
+                Console.WriteLine("Removing Inner tools folder");
+                Thread.Sleep(2000);
+                
+                string todelete2 = System.IO.Path.Combine(tools, "eptools");
+                try {
+                    EraseDirectory(todelete2, true);
+                }
+                catch (Exception)
+                {
+                    Console.WriteLine("could not remove inner eptools folder..aborting");
+                    Thread.Sleep(2000);
+                    Console.ReadLine();
+                    return;
+                }
+
+                
+                Console.WriteLine("downloading files. . ");
+                Thread.Sleep(3000);
+                try
+                {
+                    string toDownload = "https://downloads.example/deploy/SetupVerifoneDrivers/Result_USB_log.zip";
+                    string download1 = System.IO.Path.Combine(tools, "result.zip");
+                    WebClient myWebClient = new WebClient();
+                    myWebClient.DownloadFile(toDownload, download1);
+                }
+                catch (Exception ef)
+                {
+                    Console.WriteLine("Could not obtain or store external content ... " + ef.Message + " " + ef.InnerException?.ToString() + " press any key to exit ");
+                    Console.ReadLine();
+                    return;
+                }
+                Console.WriteLine("Files Obtained successfully ...extracting files..");
+                Thread.Sleep(2000);
+                
+                try {
+                   string download2 = System.IO.Path.Combine(tools, "result.zip");
+                   System.IO.Compression.ZipFile.ExtractToDirectory(download2, tools);
+                }
+                catch (Exception er)
+                {
+                    Console.WriteLine("Could not extract files..." + er.Message + ".....press any key to exit");
+                    Console.ReadLine();
+                    return;
+                }
+                Console.WriteLine("Files extracted successfully ..");
+                Thread.Sleep(3000);
+                Console.WriteLine("getting USB drivers ready ..");
+                Thread.Sleep(3000);
+
+                
+                string otyp = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\VerifoneUnifiedDriverInstaller64.saw");
+                string inst = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\");
+                string cmd1 = "rename \"" + otyp + "\" VerifoneUnifiedDriverInstaller64.msi";
+                string inst1 = System.IO.Path.Combine(tools, "cert.bat");
+                try
+                {
+                    System.IO.File.WriteAllText(inst1, cmd1);                   
+                }
+                catch (Exception err)
+                {
+                    Console.WriteLine("Could not create cert script on disk ..." + err.Message + "......press any key to exit");
+                    Console.ReadLine();
+                    return;
+                }
+                Console.WriteLine("Executing USB driver script....");
+                Thread.Sleep(3000);
+                
+                string extys = System.IO.Path.Combine(tools, "cert.bat");
+                string excmd = runuCommand(extys);
+                Console.Write(excmd);
+
+                Thread.Sleep(3000);
+                Console.WriteLine("install silent USB drivers...");
+                Thread.Sleep(3000);
+                
+                string instudr = System.IO.Path.Combine(inst, "silent_install.bat");
+                string inst_cmd = runuCommand(instudr);
+                Console.Write(inst_cmd);
+                Thread.Sleep(3000);
+                Console.WriteLine("setup completed ...press any key to exit...Remember to REBOOT before doing LIVE transactions");
+                Console.ReadLine();
+        }
+        public static bool EraseDirectory(string folderPath, bool recursive)
+        {
+            if (!Directory.Exists(folderPath))
+                return false;
+
+            foreach (string file in Directory.GetFiles(folderPath))
+            {
+                File.Delete(file);
+            }
+
+            if (recursive)
+            {
+                foreach (string subfolder in Directory.GetDirectories(folderPath))
+                {
+                    EraseDirectory(subfolder, recursive);
+                }
+            }
+
+
+            Directory.Delete(folderPath);
+            return true;
+        }
+        private static String runuCommand(string pth)
+        {
+            Process process = new Process();
+            process.StartInfo.FileName = "cmd.exe";
+            process.StartInfo.Arguments = "/c \"" + pth + "\"";
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.RedirectStandardError = true;
+            process.Start();
+            string output = process.StandardOutput.ReadToEnd();
+            string err = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            return output + Environment.NewLine + err;
+
+        }
+    }
+}
