@@ -61,7 +61,7 @@ namespace GardaTroService
 
 					string data;
 
-					if (config_.CypherModeIn == Config.enumCypherMode.prod)
+					if (config_.CypherModeIn == Config.CypherMode.CBC)
 					{
 						data = Cryptography.AES.DecryptBlockDataIn(pipe_.swipePipeDataIn);
 					}
@@ -115,7 +115,7 @@ namespace GardaTroService
 
 					byte[] encrypted_data;
 
-					if (config_.CypherModeOut == Config.enumCypherMode.prod)
+					if (config_.CypherModeOut == Config.CypherMode.CBC)
 					{
 						encrypted_data = Cryptography.AES.EncryptBlockDataOut(data_out);
 					}
@@ -139,6 +139,7 @@ namespace GardaTroService
 					if (!data_in_.test_mode)
 					{
 						log_.Remove();
+						log_.New();
 					}
 					else
 					{
