@@ -96,7 +96,7 @@ namespace KioskCardService
           String sLocalDir = ( config.gardaTroMode == "TEST" ) ? GARDATRO_LOCAL_DIRECTORY_TEST : GARDATRO_LOCAL_DIRECTORY_LIVE;
           sLocalDir += "\\" + GARDATRO_WEB_APPLICATION;
 
-          NativeWin32.PROCESS_INFORMATION processInformation;
+          ProcessCreation.NativeWin32.PROCESS_INFORMATION processInformation;
           if ( CreateProcess.CreateProcessAsAdminUser( sLocalDir, out processInformation ) == true )
           {
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Format Data Out to Pipe" );
@@ -132,7 +132,7 @@ namespace KioskCardService
 
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Encrypt Data Out to Pipe" );
             // The pipe takes an encrypted block, not plain XML.
-            byte[] blockDataOut = KioskCardService.Cryptography.AES.EncryptStreamDataOut( gardaTroDataToSwipe.GenerateXml() );
+            byte[] blockDataOut = GardaTroService.Cryptography.AES.EncryptStreamDataOut( gardaTroDataToSwipe.GenerateXml() );
 
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Create Swipe Pipe" );
             GardaTroPipe swipePipe = new GardaTroPipe( log );
@@ -166,7 +166,7 @@ namespace KioskCardService
             swipePipe.Disconnect();
 
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Decrypt Data In from Pipe (size: " + swipePipe.swipePipeDataIn.Length + ")" );
-            String sSwipePipeDataIn = KioskCardService.Cryptography.AES.DecryptBlockDataIn( swipePipe.swipePipeDataIn );
+            String sSwipePipeDataIn = GardaTroService.Cryptography.AES.DecryptBlockDataIn( swipePipe.swipePipeDataIn );
 
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Process Data In from Pipe" );
             GardaTroDataFromSwipe gardaTroDataFromSwipe = new GardaTroDataFromSwipe( log );
@@ -191,7 +191,7 @@ namespace KioskCardService
             }
             else if ( gardaTroDataFromSwipe.sTransactionResult == "DECLINE" )
             {
-              log.AppendString( VerboseLevel.verboseLog, "Decline Message: " + gardaTroDataFromSwipe.sErrorMessage );
+              log.AppendString( VerboseLevel.verboseLog, "Decline Message: " + gardaTroDataFromSwipe.sWidgetErrorMessage );
               KioskEPFailure kioskEPFailure = new KioskEPFailure();
               kioskEPFailure.StartPost( config, log );
 
@@ -199,7 +199,7 @@ namespace KioskCardService
             }
             else
             {
-              log.AppendString( VerboseLevel.verboseLog, "Error: " + gardaTroDataFromSwipe.sErrorMessage );
+              log.AppendString( VerboseLevel.verboseLog, "Error: " + gardaTroDataFromSwipe.sWidgetErrorMessage );
               KioskEPFailure kioskEPFailure = new KioskEPFailure();
               kioskEPFailure.StartPost( config, log );
 

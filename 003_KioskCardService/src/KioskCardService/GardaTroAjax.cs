@@ -132,6 +132,8 @@ namespace KioskCardService
                     // Approved only when the text is exactly "TxApproved"; a missing node leaves
                     // the default value.
                     if (nodeTxEventTyp != null) { data_out_.transaction_approved = nodeTxEventTyp.InnerText == "TxApproved" ? true : false; }
+                    // An approval carries the terminal's approval event type, as in the SDK sale.
+                    if (data_out_.transaction_approved) { data_out_.event_type = (int)EventType.evtTransAppr; }
                     XmlNode nodeApprovedAmt = sdk_xml.SelectSingleNode("//WidgetArgs/ApprovedAmt");
                     // A value that is not a number makes Parse throw, which ends the run in the
                     // catch with a failure post.
@@ -172,8 +174,8 @@ namespace KioskCardService
                     config_.postAdditionalParams += "&ep_result=" + UrlEncoder.EncodeUrlString(ep_result);
 
                     eps_log_.Write("POST Success/Failure.");
-                    // data_out_.event_type starts at -1; only the value 7 takes the success post,
-                    // every other value takes the failure post.
+                    // data_out_.event_type starts at -1 and is 7 for an approved answer; only the
+                    // value 7 takes the success post, every other value takes the failure post.
                     if (data_out_.event_type == 7)
                     {
                         kcs_log_.AppendString(VerboseLevel.verboseLog, "GardaTroAjax::Launch(): Transaction Approved!");

@@ -10,7 +10,6 @@ using GardaTroService;
 using Newtonsoft.Json;
 using System.Xml;
 using Microsoft.Win32;
-using Cryptography;
 using ProcessCreation;
 
 namespace KioskCardService

@@ -230,6 +230,46 @@ namespace KioskCardService
             m_insAddr = info.insAddr;
         }
 
+        /// <summary>
+        /// Fills the post with the scanner simulator's answer, a card that scanned well. m_image
+        /// gets the image itself as base64 text, as its readers expect in scanner simulator mode.
+        /// </summary>
+        public void FillSimulatorValues()
+        {
+            m_status = AcuantCardScan.ScanStatus.success;
+            m_errorMessage = "";
+            m_fname = "Eric";
+            m_lname = "Cartman";
+            m_dob = "07/01/1980";
+            m_zip = "80440";
+            m_licExpireDate = "07/01/2030";
+            m_memberID = "XYZ123456789";
+            m_employer = "South Park Elementary";
+            m_insExpireDate = "12/31/2030";
+            m_insEffectiveDate = "01/01/2020";
+            m_copaySP = "$40.00";
+            m_copayOV = "$20.00";
+            m_groupNumber = "G1234";
+            m_rxBin = "610014";
+            m_rxPCN = "PCN01";
+            m_rxGroup = "RXG01";
+            m_payerId = "00710";
+            AcuantCardScan.ScanAddr addr = new AcuantCardScan.ScanAddr();
+            addr.street = "PO Box 4000";
+            addr.city = "Denver";
+            addr.state = "CO";
+            addr.zip = "80202";
+            m_insAddr = new List<AcuantCardScan.ScanAddr> { addr };
+            using (Bitmap card = new Bitmap(320, 200))
+            {
+                using (MemoryStream m = new MemoryStream())
+                {
+                    card.Save(m, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    m_image = Convert.ToBase64String(m.ToArray());
+                }
+            }
+        }
+
         public AcuantCardScan.ScanStatus status
         {
             get { return m_status; }

@@ -58,9 +58,9 @@ namespace KioskCardService
         {
             // An empty URI is rejected before the simulator check, so a missing setting fails even
             // in simulator mode.
-            if (config.postURIScanPoke.Length == 0)
+            if (config.postURIUpdateStatus.Length == 0)
             {
-                throw new ArgumentNullException("postURIScanPoke");
+                throw new ArgumentNullException("postURIUpdateStatus");
             }
 
             // In simulator mode nothing is sent and no result is logged.
@@ -75,7 +75,7 @@ namespace KioskCardService
                 parameters = BuildParameters(config);
 
                 log.AppendString(VerboseLevel.verboseLog, "Posting update status...");
-                PerformPost(config.postURIScanPoke, parameters, log);
+                PerformPost(config.postURIUpdateStatus, parameters, log);
                 log.AppendString(VerboseLevel.verboseLog, "...done: " + m_htmlResult);
             }
         }

@@ -79,14 +79,18 @@ namespace KioskCardService
 
 		internal void TestStartupAndStop(string[] args)
 		{
+            OnStart(args);
+
             UpdateController ctl = 
                 new UpdateController(m_updateHistory, m_maintMode, m_config, m_log);
             
-            // Runs one update pass with whatever the fields hold at the time. It then blocks on
-            // Console.ReadLine so a console run stays open.
+            // Runs one update pass with the fields the start has set. It then blocks on
+            // Console.ReadLine so a console run stays open, and stops the service after it.
             ctl.DoUpdate();
 
             Console.ReadLine();
+
+            OnStop();
          }
 
 		protected override void OnStart(string[] args) 

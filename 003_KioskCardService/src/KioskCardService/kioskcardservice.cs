@@ -228,6 +228,73 @@ namespace KioskCardService
     }
 
     /// <summary>
+    /// Posts GardaTro failure, the twin of KioskEPSuccess, using the query string of the configured
+    /// failure URI as the form body.
+    /// </summary>
+    class KioskEPFailure : KioskMessage
+    {
+        public KioskEPFailure()
+        {
+        }
+        protected override void Post(Config config, Log log)
+        {
+            if (config.simulatorModeKiosk)
+            {
+                log.AppendString(VerboseLevel.verboseLog, "Simulator would have posted EP failure, but skipped!");
+                return;
+            }
+
+            if(config.postURIEPFailure.Contains("?"))
+            {
+                String[] parts = config.postURIEPFailure.Split('?');
+                String uri = parts[0] + "?";
+                String postData = parts[1] + config.postAdditionalParams;
+
+                log.AppendString(VerboseLevel.verboseLog, "Posting GardaTro Failure...");
+                PerformPost(uri, postData, log);
+                log.AppendString(VerboseLevel.verboseLog, "...done: " + m_htmlResult);
+                Process(log);
+            }
+        }
+        protected override void Process(Log log)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Reports a GardaTro error with a free-text message, built like the receipt error.
+    /// </summary>
+    class KioskEPError : KioskMessage
+    {
+        String m_message;
+        public KioskEPError(String message)
+        {
+            m_message = message;
+        }
+
+        protected override void Post(Config config, Log log)
+        {
+            StringBuilder postParams = new StringBuilder();
+            postParams.Append("kiosk_scanner_id=" + WebUtility.UrlEncode(config.kioskId));
+            postParams.Append("&message=\"" + WebUtility.UrlEncode((m_message + "\"")));
+
+            if (config.simulatorModeKiosk)
+            {
+                log.AppendString(VerboseLevel.verboseLog, "Simulator would have posted EP error (" + postParams.ToString() + "), but skipped!");
+                return;
+            }
+            log.AppendString(VerboseLevel.verboseLog, "Posting GardaTro Error...");
+            PerformPost(config.postURIEPError, postParams.ToString(), log);
+            log.AppendString(VerboseLevel.verboseLog, "...done: " + m_htmlResult);
+            Process(log);
+        }
+
+        protected override void Process(Log log)
+        {
+        }
+    }
+
+    /// <summary>
     /// Reports a scanner error state to the server. The state is sent as its enum name.
     /// </summary>
     class KioskError : KioskMessage
