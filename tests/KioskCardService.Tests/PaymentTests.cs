@@ -1,0 +1,175 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using GardaTroService;
+using KioskCardService.OpenEdge;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace KioskCardService.Tests
+{
+    /// <summary>
+    /// The payment as OnFileAlarm runs it: the grab, then the platform its environment names.
+    /// </summary>
+    public class PaymentTests : KioskTest
+    {
+        const string Success = "kiosk_payment_success.php";
+        const string Failure = "kiosk_payment_failure.php";
+        const string Result = "kiosk_payment_result.php";
+
+        KioskEPGrab Grab(Config config, string environment, string refId)
+        {
+            Portal.Answer("kiosk_payment_query.php", "<KioskPaymentQuery><KioskPaymentQueryResult>SUCCESS</KioskPaymentQueryResult><KioskGardaTroEnvironment>" + environment
+                + "</KioskGardaTroEnvironment><KioskGardaTroAccount>ACC</KioskGardaTroAccount><KioskGardaTroToken>TOK</KioskGardaTroToken><KioskGardaTroMerchant>123</KioskGardaTroMerchant><KioskGardaTroRefId>" + refId
+                + "</KioskGardaTroRefId><KioskGardaTroFirstName>Stan</KioskGardaTroFirstName><KioskGardaTroLastName>Marsh</KioskGardaTroLastName><KioskGardaTroAmount>12.50</KioskGardaTroAmount><KioskGardaTroPaperless>-1</KioskGardaTroPaperless>"
+                + "<KioskGardaTroSuccessRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_success.php%3Fpaid%3D1</KioskGardaTroSuccessRedirect><KioskGardaTroFailRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_failure.php%3Fpaid%3D0</KioskGardaTroFailRedirect></KioskPaymentQuery>");
+            KioskEPGrab grab = new KioskEPGrab();
+            grab.StartPost(config, log);
+            return grab;
+        }
+
+        /// <summary>
+        /// A config that an earlier sale has left with the failure address.
+        /// </summary>
+        static Config AfterASale()
+        {
+            Config config = Settings();
+            config.postURIEPFailure = "http://127.0.0.1:8370/portal/kiosk_payment_failure.php?paid=0";
+            return config;
+        }
+
+        static DataOut EpResult(string page)
+        {
+            string body = Portal.Body(page);
+            return JsonConvert.DeserializeObject<DataOut>(Uri.UnescapeDataString(body.Substring(body.IndexOf("&ep_result=") + 11)));
+        }
+
+        static string Decoded(string page)
+        {
+            return Uri.UnescapeDataString(Portal.Body(page));
+        }
+
+        [Fact]
+        public void GrabIsParsedAndTheSdkSaleIsApprovedOnTheTerminal()
+        {
+            Config config = Settings();
+            KioskEPGrab grab = Grab(config, "GARDATRO SDK TEST", "1234T56");
+
+            new GardaTroSDK(grab, config, log).Launch();
+
+            Assert.True(grab.success);
+            Assert.Equal("GARDATRO SDK TEST", grab.environment);
+            Assert.Equal("1234T56", grab.refId);
+            Assert.Equal("http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_success.php%3Fpaid%3D1", grab.successRedirect);
+            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Success }, Portal.Pages());
+            Assert.Equal("kiosk_scanner_id=kiosk1", Portal.Body(Result));
+            Assert.StartsWith("paid=1&tracker_id=56&ep_result=", Portal.Body(Success));
+            DataOut result = EpResult(Success);
+            Assert.True(result.transaction_approved);
+            Assert.Equal(12.50M, result.transaction_amount);
+            Assert.Equal("Stan", result.first_name);
+        }
+
+        [Fact]
+        public void SdkSaleWithoutTrackerIdTakesTheFailurePost()
+        {
+            Config config = AfterASale();
+
+            new GardaTroSDK(Grab(config, "GARDATRO SDK", "1234"), config, log).Launch();
+
+            Assert.DoesNotContain(Success, Portal.Pages());
+            Assert.StartsWith("paid=0&sdk_response=Exception GardaTroSDK::Launch(): System.FormatException", Decoded(Failure));
+        }
+
+        [Fact]
+        public void MeetInTheCloudStopsAtTheCloudApi()
+        {
+            Config config = Settings();
+
+            Assert.False(new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "77"), config, log).DoTransaction());
+
+            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Failure }, Portal.Pages());
+            Assert.StartsWith("paid=0&tracker_id=77&edge_response=HttpRequestException OpenEdge::HttpRequest()", Decoded(Failure));
+        }
+
+        [Fact]
+        public void EdgeExpressStopsAtTheLocalRcm()
+        {
+            Config config = Settings();
+            File.WriteAllText(@"C:\programdata\xpresslink2\sharedusersettings.xml", "<SharedUserSettings><Software><OpenEdge><RCM><CurrentUserPort>21113</CurrentUserPort></RCM></OpenEdge></Software></SharedUserSettings>");
+
+            Assert.False(new EdgeExpress(Grab(config, "OPENEDGE", "78"), config, log).DoTransaction());
+
+            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Failure }, Portal.Pages());
+            Assert.StartsWith("paid=0&tracker_id=78&edge_request=https://localsystem.paygateway.com:21113/RcmService.svc/Initialize", Decoded(Failure));
+            Assert.Contains("&edge_response=HttpRequestException OpenEdge::HttpRequest()", Decoded(Failure));
+        }
+
+        [Fact]
+        public void DirectSaleStopsAtTheTerminalService()
+        {
+            Config config = AfterASale();
+
+            new GardaTroAjax(Grab(config, "GARDATRO DIRECT", "1234T56"), config, log).Launch();
+
+            Assert.Equal("kiosk_scanner_id=kiosk1&session_key=", Portal.Body(Result));
+            Assert.StartsWith("paid=0&session_key=&sdk_response=Exception GardaTroAjax::Launch(): System.Xml.XmlException", Decoded(Failure));
+        }
+
+        [Fact]
+        public void ApprovedDirectAnswerTakesTheSuccessPost()
+        {
+            Config config = Settings();
+            string answer = "<WidgetArgs><TxEventTyp>TxApproved</TxEventTyp><ApprovedAmt>12.50</ApprovedAmt><RespMsg>APPROVAL</RespMsg><TxID>4321</TxID><ErrCode>0</ErrCode><Mask>XXXXXXXXXXXX1111</Mask><cardType>VISA</cardType></WidgetArgs>";
+            Portal.Answer("GetEmvJson", "\"" + BitConverter.ToString(Encoding.UTF8.GetBytes(answer)).Replace("-", "") + "\"");
+
+            new GardaTroAjax(Grab(config, "GARDATRO DIRECT TEST", "1234T56"), config, log).Launch();
+
+            Assert.DoesNotContain(Failure, Portal.Pages());
+            Assert.StartsWith("paid=1&tracker_id=56&ep_result=", Portal.Body(Success));
+            DataOut result = EpResult(Success);
+            Assert.Equal(7, result.event_type);
+            Assert.Equal(12.50M, result.transaction_amount);
+            Assert.Equal(4321, result.transaction_id);
+        }
+
+        [Fact]
+        public void CancelEndsTheSdkSaleWaitingOnTheTerminal()
+        {
+            Config config = Settings();
+            GardaTroSDK sdk = new GardaTroSDK(Grab(config, "GARDATRO SDK TEST", "1234T56"), config, log);
+            sdk.Cancel();
+            Thread sale = new Thread(sdk.Launch);
+            sale.Start();
+
+            SpinWait.SpinUntil(() => Portal.Pages().Contains(Result), 10000);
+            Thread.Sleep(300);
+            sdk.Cancel();
+
+            Assert.True(sale.Join(10000));
+            DataOut result = EpResult(Failure);
+            Assert.False(result.transaction_approved);
+            Assert.Equal("Transaction cancelled", result.error_message);
+        }
+
+        [Fact]
+        public void CancelOfTheOtherPlatforms()
+        {
+            Config config = Settings();
+            Portal.Answer("GetCard", "0|OK");
+
+            new GardaTroVerifone(log).Process();
+            MeetInTheCloud cloud = new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "79"), config, log);
+            cloud.Cancel();
+            cloud.DoTransaction();
+            Exception edge = Record.Exception(() => new EdgeExpress(Grab(config, "OPENEDGE", "80"), config, log).Cancel().Wait());
+
+            Assert.Equal(new[] { "?Option=10", "?Option=911" }, Portal.Requests.Where(r => r.Page == "GetCard").Select(r => r.Query));
+            Assert.Contains("&edge_response=Exception OpenEdge::HttpRequest(): System.Threading.Tasks.TaskCanceledException", Decoded(Failure));
+            Assert.Equal("HttpRequestException", edge.InnerException.GetType().Name);
+            Assert.Contains("OpenEdge::Cancel()", LogText());
+        }
+    }
+}
