@@ -39,7 +39,7 @@ namespace GardaTroService.Tests
 
         static string DataIn(string amount)
         {
-            return JsonConvert.SerializeObject(new DataIn { test_mode = true, tracker_id = 56, account_code = "ACC", token = "TOK", merchant_id = "123", ref_id = "1234", amount = amount, first_name = "Stan", last_name = "Marsh" });
+            return JsonConvert.SerializeObject(new DataIn { tracker_id = 56, account_code = "ACC", token = "TOK", merchant_id = "123", ref_id = "1234", amount = amount, first_name = "Stan", last_name = "Marsh" });
         }
 
         static DataOut Sale(byte[] data_in)
@@ -61,13 +61,15 @@ namespace GardaTroService.Tests
         }
 
         [Fact]
-        public void AmountThatIsNotANumberIsRefused()
+        public void AmountThatIsNotANumberIsRefusedAndTheWorkerServesTheNextSale()
         {
             DataOut data_out = Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("twelve")));
+            DataOut next = Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("1")));
 
             Assert.Equal("Invalid Amount", data_out.service_message);
             Assert.Equal(-1, data_out.event_type);
             Assert.False(data_out.transaction_approved);
+            Assert.True(next.transaction_approved);
         }
 
         [Fact]

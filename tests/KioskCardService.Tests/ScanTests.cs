@@ -12,6 +12,17 @@ namespace KioskCardService.Tests
     /// </summary>
     public class ScanTests : KioskTest
     {
+        KioskQuery SimulatedScan(Config config)
+        {
+            KioskQuery query = new KioskQuery();
+            query.StartPost(config, log);
+            new KioskPoke().StartPost(config, log);
+            KioskPost post = new KioskPost(query);
+            post.FillSimulatorValues();
+            post.StartPost(config, log);
+            return query;
+        }
+
         [Fact]
         public void ScannerSimulatorPostsItsCardToThePortal()
         {
@@ -19,12 +30,7 @@ namespace KioskCardService.Tests
             Portal.Answer("kiosk_scan_query.php", "<KioskScanQuery><KioskScanQueryResult>SUCCESS</KioskScanQueryResult><KioskScanType>1</KioskScanType><KioskScanGUID>guid-7</KioskScanGUID><KioskScanSessionId>session-7</KioskScanSessionId></KioskScanQuery>");
             Portal.Answer("kiosk_scan_post.php", "<KioskScanPost><KioskScanPostResult>SUCCESS</KioskScanPostResult></KioskScanPost>");
 
-            KioskQuery query = new KioskQuery();
-            query.StartPost(config, log);
-            new KioskPoke().StartPost(config, log);
-            KioskPost post = new KioskPost(query);
-            post.FillSimulatorValues();
-            post.StartPost(config, log);
+            KioskQuery query = SimulatedScan(config);
 
             Assert.True(query.success);
             Assert.Equal(AcuantCardScan.ScanType.insCard, query.type);
@@ -81,12 +87,7 @@ namespace KioskCardService.Tests
             missing.StartPost(config, log);
             File.WriteAllLines(@"C:\norrimex\ocr_service\service_sim.txt", new[] { "0", "guid-8", "session-8" });
 
-            KioskQuery query = new KioskQuery();
-            query.StartPost(config, log);
-            new KioskPoke().StartPost(config, log);
-            KioskPost post = new KioskPost(query);
-            post.FillSimulatorValues();
-            post.StartPost(config, log);
+            KioskQuery query = SimulatedScan(config);
 
             Assert.False(missing.success);
             Assert.True(query.success);
