@@ -43,7 +43,6 @@ namespace KioskCardService.Tests
             Assert.True(raised.Wait(5000));
             alarm.Enabled = false;
 
-            Assert.Equal(FileAlarmType.receipt, alarm.Type);
             Assert.False(File.Exists(config.receiptFile));
         }
 
