@@ -59,13 +59,9 @@ namespace EP.Enterprise.Vx820Lib
 	{
 		public EP_Amounts1(decimal base_amt, decimal tax_amt, decimal total_amt)
 		{
-			BaseAmt = base_amt;
-			TaxAmt = tax_amt;
 			TotalAmt = total_amt;
 		}
 
-		public decimal BaseAmt { get; set; }
-		public decimal TaxAmt { get; set; }
 		public decimal TotalAmt { get; set; }
 	}
 
