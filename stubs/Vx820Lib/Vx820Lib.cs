@@ -190,12 +190,6 @@ namespace EP.Enterprise.Vx820Lib
 		{
 			lock (lock_)
 			{
-				if (pending_ != null)
-				{
-					Err.SafeMessage = "Device is busy";
-					return false;
-				}
-
 				pending_ = emv_params;
 			}
 
