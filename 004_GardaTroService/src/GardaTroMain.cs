@@ -57,7 +57,14 @@ namespace GardaTroService
 					data_in_ = new DataIn();
 					data_out_ = new DataOut();
 
-					pipe_.ReadBlockDataIn();
+					if (pipe_.ReadBlockDataIn().Length == 0)
+					{
+						log_.Write("Pipe Disconnect.");
+						pipe_.Disconnect();
+
+						thread_pipe_.Abort();
+						continue;
+					}
 
 					string data;
 

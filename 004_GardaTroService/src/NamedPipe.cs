@@ -305,9 +305,7 @@ namespace GardaTroService
 			catch (Exception e)
 			{
 				log_.Write("Pipe Read Block Data In Exception:\n" + e.Message);
-				// On failure the previous block is returned, so callers can get stale data rather
-				// than an empty array.
-				return SwipePipeDataIn;
+				return new byte[0];
 			}
 		}
 

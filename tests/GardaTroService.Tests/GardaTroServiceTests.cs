@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -70,6 +72,20 @@ namespace GardaTroService.Tests
             Assert.Equal(-1, data_out.event_type);
             Assert.False(data_out.transaction_approved);
             Assert.True(next.transaction_approved);
+        }
+
+        [Fact]
+        public void ConnectionClosedBeforeDataInRunsNoSaleAndTheWorkerServesTheNextSale()
+        {
+            DataOut before = Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("1")));
+            using (NamedPipeServerStream pipe = new NamedPipeServerStream("NorrimexGardaTroServicePipe", PipeDirection.InOut))
+            {
+                pipe.WaitForConnection();
+            }
+            Task<DataOut> after = Task.Run(() => Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("2"))));
+
+            Assert.True(after.Wait(20000));
+            Assert.Equal(before.transaction_id + 1, after.Result.transaction_id);
         }
 
         [Fact]

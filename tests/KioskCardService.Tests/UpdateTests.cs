@@ -89,6 +89,7 @@ namespace KioskCardService.Tests
             Assert.True(next.Read());
             Assert.True(next.shutdownForUpdate);
             next.Clear();
+            Assert.False(next.CheckToSave());
 
             Assert.False(new StateCache(@"c:\norrimex\ocr_service\", "stateCache.xml", log).Read());
         }

@@ -90,6 +90,7 @@ namespace KioskCardService
         {
             m_log.AppendString(VerboseLevel.verboseLog, "Cleared State Cache File: " + this.fullPath);
             System.IO.File.Delete(this.fullPath);
+            m_shutdownForUpdate = false;
         }
 
         public bool CheckToSave()
