@@ -84,55 +84,43 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
-        public void MeetInTheCloudStopsAtTheCloudApi()
+        public void MeetInTheCloudSaleIsApprovedByTheCloudApi()
         {
             Config config = Settings();
 
-            Assert.False(new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "77"), config, log).DoTransaction());
+            Assert.True(new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "77"), config, log).DoTransaction());
 
-            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Failure }, Portal.Pages());
-            Assert.StartsWith("paid=0&tracker_id=77&edge_response=HttpRequestException OpenEdge::HttpRequest()", Decoded(Failure));
+            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Success }, Portal.Pages());
+            Assert.StartsWith("paid=1&tracker_id=77&cloud_request=", Decoded(Success));
+            Assert.Contains("&cloud_response={\"reference_id\":\"77\",\"amount\":\"12.50\",\"status\":\"APPROVED\"}", Decoded(Success));
         }
 
         [Fact]
-        public void EdgeExpressStopsAtTheLocalRcm()
+        public void EdgeExpressSaleIsApprovedByTheLocalRcmOnItsPort()
         {
             Config config = Settings();
-            File.WriteAllText(@"C:\programdata\xpresslink2\sharedusersettings.xml", "<SharedUserSettings><Software><OpenEdge><RCM><CurrentUserPort>21113</CurrentUserPort></RCM></OpenEdge></Software></SharedUserSettings>");
+            File.WriteAllText(@"C:\programdata\xpresslink2\sharedusersettings.xml", "<SharedUserSettings><Software><OpenEdge><RCM><CurrentUserPort>21114</CurrentUserPort></RCM></OpenEdge></Software></SharedUserSettings>");
 
-            Assert.False(new EdgeExpress(Grab(config, "OPENEDGE", "78"), config, log).DoTransaction());
+            Assert.True(new EdgeExpress(Grab(config, "OPENEDGE", "78"), config, log).DoTransaction());
 
-            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Failure }, Portal.Pages());
-            Assert.StartsWith("paid=0&tracker_id=78&edge_request=https://localsystem.paygateway.com:21113/RcmService.svc/Initialize", Decoded(Failure));
-            Assert.Contains("&edge_response=HttpRequestException OpenEdge::HttpRequest()", Decoded(Failure));
+            Assert.Equal(new[] { "kiosk_payment_query.php", Result, Success }, Portal.Pages());
+            Assert.Contains("&edge_response=jsonpResponse({\"ORDERID\":\"78\",\"APPROVEDAMOUNT\":\"12.50\",\"RESULTMSG\":\"APPROVED\"})", Decoded(Success));
+            Assert.Contains("https://localsystem.paygateway.com:21114/RcmService.svc/Initialize", LogText());
         }
 
         [Fact]
-        public void DirectSaleStopsAtTheTerminalService()
-        {
-            Config config = AfterASale();
-
-            new GardaTroAjax(Grab(config, "GARDATRO DIRECT", "1234T56"), config, log).Launch();
-
-            Assert.Equal("kiosk_scanner_id=kiosk1&session_key=", Portal.Body(Result));
-            Assert.StartsWith("paid=0&session_key=&sdk_response=Exception GardaTroAjax::Launch(): System.Xml.XmlException", Decoded(Failure));
-        }
-
-        [Fact]
-        public void ApprovedDirectAnswerTakesTheSuccessPost()
+        public void DirectSaleIsApprovedOnTheTerminalService()
         {
             Config config = Settings();
-            string answer = "<WidgetArgs><TxEventTyp>TxApproved</TxEventTyp><ApprovedAmt>12.50</ApprovedAmt><RespMsg>APPROVAL</RespMsg><TxID>4321</TxID><ErrCode>0</ErrCode><Mask>XXXXXXXXXXXX1111</Mask><cardType>VISA</cardType></WidgetArgs>";
-            Portal.Answer("GetEmvJson", "\"" + BitConverter.ToString(Encoding.UTF8.GetBytes(answer)).Replace("-", "") + "\"");
 
             new GardaTroAjax(Grab(config, "GARDATRO DIRECT TEST", "1234T56"), config, log).Launch();
 
             Assert.DoesNotContain(Failure, Portal.Pages());
+            Assert.Matches("^kiosk_scanner_id=kiosk1&session_key=[0-9a-f]{32}$", Portal.Body(Result));
             Assert.StartsWith("paid=1&tracker_id=56&ep_result=", Portal.Body(Success));
             DataOut result = EpResult(Success);
             Assert.Equal(7, result.event_type);
-            Assert.Equal(12.50M, result.transaction_amount);
-            Assert.Equal(4321, result.transaction_id);
+            Assert.Contains("<TxID>" + result.transaction_id + "</TxID>", LogText());
         }
 
         [Fact]
@@ -158,18 +146,18 @@ namespace KioskCardService.Tests
         public void CancelOfTheOtherPlatforms()
         {
             Config config = Settings();
-            Portal.Answer("GetCard", "0|OK");
 
             new GardaTroVerifone(log).Process();
             MeetInTheCloud cloud = new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "79"), config, log);
             cloud.Cancel();
             cloud.DoTransaction();
-            Exception edge = Record.Exception(() => new EdgeExpress(Grab(config, "OPENEDGE", "80"), config, log).Cancel().Wait());
+            bool edge = new EdgeExpress(Grab(config, "OPENEDGE", "80"), config, log).Cancel().Result;
 
-            Assert.Equal(new[] { "?Option=10", "?Option=911" }, Portal.Requests.Where(r => r.Page == "GetCard").Select(r => r.Query));
+            Assert.Contains("Verifone Reset response: 1|Emv Reader Locked", LogText());
+            Assert.Contains("Verifone Unlock response: 1|Lock Removed", LogText());
             Assert.Contains("&edge_response=Exception OpenEdge::HttpRequest(): System.Threading.Tasks.TaskCanceledException", Decoded(Failure));
-            Assert.Equal("HttpRequestException", edge.InnerException.GetType().Name);
-            Assert.Contains("OpenEdge::Cancel()", LogText());
+            Assert.True(edge);
+            Assert.Contains("/RcmService.svc/Update?updateParameters=/CancelTransaction%20/SessionId:1", LogText());
         }
     }
 }

@@ -15,10 +15,10 @@ namespace KioskCardService.Tests
 {
     /// <summary>
     /// Stands in for the practice portal at the address serviceConfig.ini names: records each
-    /// request and answers with what the test set for its page, an empty page otherwise. The
-    /// terminal's local service (https://localhost:8031) is sent here too for a page given an answer.
+    /// request and answers with what the test set for its page, an empty page otherwise. The payment
+    /// gateways' stand-in runs beside it, reached through its proxy and trusted through its folder.
     /// </summary>
-    public class Portal : IWebRequestCreate
+    public class Portal
     {
         public class Request
         {
@@ -36,7 +36,11 @@ namespace KioskCardService.Tests
             listener.Prefixes.Add("http://127.0.0.1:8370/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
-            WebRequest.RegisterPrefix("https://localhost:8031/", new Portal());
+
+            PaymentGateways.Program.Start();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", PaymentGateways.Program.Folder);
+            Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + PaymentGateways.Program.ProxyPort);
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + PaymentGateways.Program.ProxyPort);
         }
 
         public static void Reset()
@@ -97,17 +101,6 @@ namespace KioskCardService.Tests
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
                 context.Response.Close();
             }
-        }
-
-        public WebRequest Create(Uri uri)
-        {
-            bool answered;
-
-            lock (Requests)
-            {
-                answered = answers.ContainsKey(uri.Segments.Last());
-            }
-            return WebRequest.CreateDefault(answered ? new Uri("http://127.0.0.1:8370" + uri.PathAndQuery) : uri);
         }
     }
 

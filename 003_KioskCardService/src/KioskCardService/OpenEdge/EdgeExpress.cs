@@ -95,6 +95,7 @@ namespace KioskCardService.OpenEdge
                     }
 
                     GetRcmPortXml();
+                    http_request_ = this.host_ + this.port_ + this.uri_initialize_ + xml_request.OuterXml;
 
                     var post_task = new KioskEPResult();
                     post_task.StartPost(config_, log_);
