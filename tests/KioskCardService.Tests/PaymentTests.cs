@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using GardaTroService;
 using KioskCardService.OpenEdge;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -19,11 +20,11 @@ namespace KioskCardService.Tests
         const string Failure = "kiosk_payment_failure.php";
         const string Result = "kiosk_payment_result.php";
 
-        KioskEPGrab Grab(Config config, string environment, string refId)
+        KioskEPGrab Grab(Config config, string environment, string refId, string paperless = "-1")
         {
             Portal.Answer("kiosk_payment_query.php", "<KioskPaymentQuery><KioskPaymentQueryResult>SUCCESS</KioskPaymentQueryResult><KioskGardaTroEnvironment>" + environment
                 + "</KioskGardaTroEnvironment><KioskGardaTroAccount>ACC</KioskGardaTroAccount><KioskGardaTroToken>TOK</KioskGardaTroToken><KioskGardaTroMerchant>123</KioskGardaTroMerchant><KioskGardaTroRefId>" + refId
-                + "</KioskGardaTroRefId><KioskGardaTroFirstName>Stan</KioskGardaTroFirstName><KioskGardaTroLastName>Marsh</KioskGardaTroLastName><KioskGardaTroAmount>12.50</KioskGardaTroAmount><KioskGardaTroPaperless>-1</KioskGardaTroPaperless>"
+                + "</KioskGardaTroRefId><KioskGardaTroFirstName>Stan</KioskGardaTroFirstName><KioskGardaTroLastName>Marsh</KioskGardaTroLastName><KioskGardaTroAmount>12.50</KioskGardaTroAmount><KioskGardaTroSessionKey>OpenEdge1</KioskGardaTroSessionKey><KioskGardaTroPaperless>" + paperless + "</KioskGardaTroPaperless>"
                 + "<KioskGardaTroSuccessRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_success.php%3Fpaid%3D1</KioskGardaTroSuccessRedirect><KioskGardaTroFailRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_failure.php%3Fpaid%3D0</KioskGardaTroFailRedirect></KioskPaymentQuery>");
             KioskEPGrab grab = new KioskEPGrab();
             grab.StartPost(config, log);
@@ -96,16 +97,18 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
-        public void EdgeExpressSaleIsApprovedByTheLocalRcmOnItsPort()
+        public void EdgeExpressTestSaleSetsTestModeAndIsApprovedByTheLocalRcmOnItsPort()
         {
             Config config = Settings();
             File.WriteAllText(@"C:\programdata\xpresslink2\sharedusersettings.xml", "<SharedUserSettings><Software><OpenEdge><RCM><CurrentUserPort>21114</CurrentUserPort></RCM></OpenEdge></Software></SharedUserSettings>");
+            Registry.CurrentUser.DeleteSubKey("Software\\XLCloud", false);
 
-            Assert.True(new EdgeExpress(Grab(config, "OPENEDGE", "78"), config, log).DoTransaction());
+            Assert.True(new EdgeExpress(Grab(config, "OPENEDGE", "78", "0"), config, log).DoTransaction());
 
             Assert.Equal(new[] { "kiosk_payment_query.php", Result, Success }, Portal.Pages());
             Assert.Contains("&edge_response=jsonpResponse({\"ORDERID\":\"78\",\"APPROVEDAMOUNT\":\"12.50\",\"RESULTMSG\":\"APPROVED\"})", Decoded(Success));
             Assert.Contains("https://localsystem.paygateway.com:21114/RcmService.svc/Initialize", LogText());
+            Assert.Equal("Test", Registry.CurrentUser.OpenSubKey("Software\\XLCloud").GetValue("TestMode"));
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
-        public void GardaTroUpdateInstallsAPackageLeftBesideTheSwipeApp()
+        public void GardaTroUpdateInstallsAPackageLeftBesideTheSwipeAppAndRebootIsRequested()
         {
             string swipe = GardaTroBrowser.GARDATRO_LOCAL_DIRECTORY_TEST;
             GardaTroUpdate none = new GardaTroUpdate(true, log);
@@ -112,6 +112,7 @@ namespace KioskCardService.Tests
 
             Assert.False(none.RebootRequired);
             Assert.True(update.RebootRequired);
+            Assert.True(MachineReboot.SystemRestart.RebootKioskPc(log));
             Assert.Equal(new[] { "GardaTroSwipe.exe" }, Directory.GetFiles(swipe).Select(Path.GetFileName));
             Assert.True(File.Exists(swipe + ".zip.sav"));
             Assert.False(File.Exists(swipe + ".zip"));
