@@ -75,7 +75,7 @@ namespace GardaTroService.Tests
         }
 
         [Fact]
-        public void ConnectionClosedBeforeDataInRunsNoSaleAndTheWorkerServesTheNextSale()
+        public async Task ConnectionClosedBeforeDataInRunsNoSaleAndTheWorkerServesTheNextSale()
         {
             DataOut before = Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("1")));
             using (NamedPipeServerStream pipe = new NamedPipeServerStream("NorrimexGardaTroServicePipe", PipeDirection.InOut))
@@ -84,8 +84,8 @@ namespace GardaTroService.Tests
             }
             Task<DataOut> after = Task.Run(() => Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("2"))));
 
-            Assert.True(after.Wait(20000));
-            Assert.Equal(before.transaction_id + 1, after.Result.transaction_id);
+            Assert.Same(after, await Task.WhenAny(after, Task.Delay(20000)));
+            Assert.Equal(before.transaction_id + 1, (await after).transaction_id);
         }
 
         [Fact]
