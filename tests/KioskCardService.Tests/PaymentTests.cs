@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GardaTroService;
 using KioskCardService.OpenEdge;
 using Microsoft.Win32;
@@ -145,7 +146,7 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
-        public void CancelOfTheOtherPlatforms()
+        public async Task CancelOfTheOtherPlatforms()
         {
             Config config = Settings();
 
@@ -153,7 +154,7 @@ namespace KioskCardService.Tests
             MeetInTheCloud cloud = new MeetInTheCloud(Grab(config, "OPENEDGE MEETINTHECLOUD", "79"), config, log);
             cloud.Cancel();
             cloud.DoTransaction();
-            bool edge = new EdgeExpress(Grab(config, "OPENEDGE", "80"), config, log).Cancel().Result;
+            bool edge = await new EdgeExpress(Grab(config, "OPENEDGE", "80"), config, log).Cancel();
 
             Assert.Contains("Verifone Reset response: 1|Emv Reader Locked", LogText());
             Assert.Contains("Verifone Unlock response: 1|Lock Removed", LogText());
