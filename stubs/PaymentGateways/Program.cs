@@ -78,9 +78,7 @@ namespace PaymentGateways
 
 		static string Openssl(string arguments)
 		{
-			Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-			openssl.ErrorDataReceived += (sender, e) => { };
-			openssl.BeginErrorReadLine();
+			Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true });
 			string output = openssl.StandardOutput.ReadToEnd();
 			openssl.WaitForExit();
 

@@ -27,7 +27,7 @@ namespace KioskCardService.Tests
             {
                 foreach (string pdf in files().Except(before))
                 {
-                    Process pdftotext = Process.Start(new ProcessStartInfo("pdftotext", "-raw \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                    Process pdftotext = Process.Start(new ProcessStartInfo("pdftotext", "-raw \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
                     string text = pdftotext.StandardOutput.ReadToEnd();
                     pdftotext.WaitForExit();
 
