@@ -53,9 +53,21 @@ namespace GardaTroService
 			//Step 3
 			if (EPVerifone.OpenPort() == false)
 			{
-				ServiceController service_controller = new ServiceController("EPverifoneMiddleWare1_0");
+				bool middleware_running = false;
 
-				if (service_controller.Status == ServiceControllerStatus.Running)
+				using (ServiceController service_controller = new ServiceController("EPverifoneMiddleWare1_0"))
+				{
+					try
+					{
+						middleware_running = service_controller.Status == ServiceControllerStatus.Running;
+					}
+					catch (InvalidOperationException)
+					{
+						// The middleware service is not installed.
+					}
+				}
+
+				if (middleware_running)
 				{
 					data_out_.service_message = "GardaTro Middleware Service is Running, cannot use SDK Service";
 					log_.Write("GardaTro Middleware Service is Running, cannot use SDK Service.");
@@ -168,7 +180,16 @@ namespace GardaTroService
 				Params.TxAmount = Params.Amounts.TotalAmt;
 			}
 
-			Params.MerchID = int.Parse(data_in_.merchant_id);
+			int merchant_id;
+
+			if (int.TryParse(data_in_.merchant_id, out merchant_id) == false)
+			{
+				data_out_.service_message = "Invalid Merchant ID";
+				log_.Write("Invalid Merchant ID");
+				return false;
+			}
+
+			Params.MerchID = merchant_id;
 
 			Params.AcctHolder = new EP_Person();
 			Params.AcctHolder.Firstname = data_in_.first_name;
@@ -282,7 +303,7 @@ namespace GardaTroService
 			log_.Write("Consent Created: " + consent_results.ConsentCreated.ToString());
 			log_.Write("Consent ID: " + consent_results.ConsentID.ToString());
 			log_.Write("Card Last Four: " + consent_results.CardLast4);
-			log_.Write("Expiration Date: " + consent_results.ExpDate);
+			log_.Write("Expiration Date: " + (string.IsNullOrEmpty(consent_results.ExpDate) ? "" : "****"));
 			log_.Write("Error Code: " + consent_results.ErrCode.ToString());
 			log_.Write("Error Message: " + consent_results.ErrMsg);
 
@@ -301,10 +322,10 @@ namespace GardaTroService
 			log_.Write("Transaction Entry Type: " + transaction.TxEntryTyp.ToString());
 			log_.Write("Transaction ID: " + transaction.TxID.ToString());
 			log_.Write("Transaction Code: " + transaction.TxnCode);
-			log_.Write("Card Number: " + transaction.CardNum);
+			log_.Write("Card Number: " + (string.IsNullOrEmpty(transaction.CardNum) ? "" : "********"));
 			log_.Write("Card Type: " + transaction.CardType);
-			log_.Write("First Name: " + transaction.FirstName);
-			log_.Write("Last Name: " + transaction.LastName);
+			log_.Write("First Name: " + (string.IsNullOrEmpty(transaction.FirstName) ? "" : "********"));
+			log_.Write("Last Name: " + (string.IsNullOrEmpty(transaction.LastName) ? "" : "********"));
 
 			data_out_.transaction_approved = transaction.TxApproved;
 			data_out_.transaction_entry_type = (int)transaction.TxEntryTyp;

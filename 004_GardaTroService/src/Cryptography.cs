@@ -39,7 +39,14 @@ namespace GardaTroService
 
 				int end_of_json_index = decrypted_data.IndexOf(sEndOfStream);
 
+				if (end_of_json_index < 0)
+				{
+					throw new InvalidDataException("End of stream marker not found");
+				}
+
 				end_of_json_index += sEndOfStream.Length; //gets max string length
+
+				myAes.Dispose();
 
 				return decrypted_data.Substring(0, end_of_json_index);
 			}
@@ -56,6 +63,8 @@ namespace GardaTroService
 
 				Buffer.BlockCopy(sDataIn, 16, encrypted, 0, sDataIn.Length - 16);
 
+				myAes.Dispose();
+
 				return DecryptStringFromBytes_Aes(encrypted, GetSecurityKey(), iv);
 			}
 
@@ -71,12 +80,14 @@ namespace GardaTroService
 
 				byte[] IV = myAes.IV;
 
-				byte[] encrypted = CTREncryptBytes(ASCIIEncoding.ASCII.GetBytes(sDataOut), GetSecurityKey(), myAes.IV);
+				byte[] encrypted = CTREncryptBytes(Encoding.UTF8.GetBytes(sDataOut), GetSecurityKey(), myAes.IV);
 
 				byte[] sDataOutFrame = new byte[myAes.IV.Length + encrypted.Length];
 
 				Buffer.BlockCopy(myAes.IV, 0, sDataOutFrame, 0, myAes.IV.Length);
 				Buffer.BlockCopy(encrypted, 0, sDataOutFrame, myAes.IV.Length, encrypted.Length);
+
+				myAes.Dispose();
 
 				return sDataOutFrame;
 			}
@@ -95,6 +106,8 @@ namespace GardaTroService
 
 				Buffer.BlockCopy(IV, 0, sDataOutFrame, 0, IV.Length);
 				Buffer.BlockCopy(encrypted, 0, sDataOutFrame, IV.Length, encrypted.Length);
+
+				myAes.Dispose();
 
 				return sDataOutFrame;
 			}

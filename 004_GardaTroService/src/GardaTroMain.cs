@@ -68,19 +68,36 @@ namespace GardaTroService
 
 					string data;
 
-					if (config_.CypherModeIn == Config.CypherMode.CBC)
+					try
 					{
-						data = Cryptography.AES.DecryptBlockDataIn(pipe_.swipePipeDataIn);
+						if (config_.CypherModeIn == Config.CypherMode.CBC)
+						{
+							data = Cryptography.AES.DecryptBlockDataIn(pipe_.swipePipeDataIn);
+						}
+						else
+						{
+							data = Cryptography.AES.DecryptStreamDataIn(pipe_.swipePipeDataIn, "}");
+						}
+
+						log_.Write("Read Data In:");
+						log_.Write(data.Length.ToString() + " characters.");
+
+						data_in_ = JsonConvert.DeserializeObject<DataIn>(data);
 					}
-					else
+					catch (Exception e)
 					{
-						data = Cryptography.AES.DecryptStreamDataIn(pipe_.swipePipeDataIn, "}");
+						log_.Write("Read Data In Exception:\n" + e.Message);
+						data_in_ = null;
 					}
 
-					log_.Write("Read Data In:");
-					log_.Write(data);
+					if (data_in_ == null)
+					{
+						log_.Write("Pipe Disconnect.");
+						pipe_.Disconnect();
 
-					data_in_ = JsonConvert.DeserializeObject<DataIn>(data);
+						thread_pipe_.Abort();
+						continue;
+					}
 
 					log_.Write("Patient ID: " + data_in_.patient_id.ToString());
 					log_.Write("Encounter ID: " + data_in_.encounter_id.ToString());
@@ -132,7 +149,7 @@ namespace GardaTroService
 					}
 
 					log_.Write("Write Data Out:");
-					log_.Write(data_out);
+					log_.Write(data_out.Length.ToString() + " characters.");
 
 					pipe_.WriteBlockDataOut(encrypted_data);
 
@@ -205,6 +222,10 @@ namespace GardaTroService
 			{
 				log_.Write("Main Thread Aborted.");
 				thread_main_.Abort();
+
+				// The aborted sale's connection is closed and a new worker waits for the next one.
+				pipe_.Disconnect();
+				StartThread();
 			}
 		}
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace GardaTroService
 {
@@ -19,6 +20,7 @@ namespace GardaTroService
 			writer_ = new StreamWriter(directory_ + file_name_);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void New()
 		{
 			writer_.Close();
@@ -28,12 +30,14 @@ namespace GardaTroService
 			writer_ = new StreamWriter(directory_ + file_name_);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Write(string message)
 		{
 			writer_.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " " + message);
 			writer_.Flush();
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public string Read()
 		{
 			writer_.Close();
@@ -45,6 +49,7 @@ namespace GardaTroService
 			return log;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void Remove()
 		{
 			writer_.Close();

@@ -119,8 +119,9 @@ namespace GardaTroService
 				if (SwipePipeClient.IsConnected)
 				{
 					SwipePipeClient.Flush();
-					SwipePipeClient.Close();
 				}
+
+				SwipePipeClient.Close();
 
 			}
 			catch (Exception e)

@@ -1,7 +1,9 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -41,7 +43,7 @@ namespace GardaTroService.Tests
 
         static string DataIn(string amount)
         {
-            return JsonConvert.SerializeObject(new DataIn { tracker_id = 56, account_code = "ACC", token = "TOK", merchant_id = "123", ref_id = "1234", amount = amount, first_name = "Stan", last_name = "Marsh" });
+            return JsonConvert.SerializeObject(new DataIn { tracker_id = 56, account_code = "ACC", token = "TOK", merchant_id = "123", ref_id = "1234", amount = amount, first_name = "José", last_name = "Marsh" });
         }
 
         static DataOut Sale(byte[] data_in)
@@ -58,8 +60,14 @@ namespace GardaTroService.Tests
             Assert.Equal(7, data_out.event_type);
             Assert.Equal(1012.50M, data_out.transaction_amount);
             Assert.Equal(56, data_out.tracker_id);
-            Assert.Equal("Stan", data_out.first_name);
+            Assert.Equal("José", data_out.first_name);
             Assert.Equal("Marsh", data_out.last_name);
+
+            string service_log = Encoding.UTF8.GetString(Convert.FromBase64String(data_out.service_log));
+            Assert.Contains("Do Transaction.", service_log);
+            Assert.DoesNotContain("TOK", service_log);
+            Assert.DoesNotContain("Marsh", service_log);
+            Assert.DoesNotContain(data_out.card_number, service_log);
         }
 
         [Fact]
@@ -75,13 +83,14 @@ namespace GardaTroService.Tests
         }
 
         [Fact]
-        public async Task ConnectionClosedBeforeDataInRunsNoSaleAndTheWorkerServesTheNextSale()
+        public async Task ConnectionClosedOrDataInUnreadRunsNoSaleAndTheWorkerServesTheNextSale()
         {
             DataOut before = Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("1")));
             using (NamedPipeServerStream pipe = new NamedPipeServerStream("NorrimexGardaTroServicePipe", PipeDirection.InOut))
             {
                 pipe.WaitForConnection();
             }
+            Assert.ThrowsAny<IOException>(() => Sale(Cryptography.AES.EncryptStreamDataOut("not a DataIn")));
             Task<DataOut> after = Task.Run(() => Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("2"))));
 
             Assert.Same(after, await Task.WhenAny(after, Task.Delay(20000)));
@@ -108,10 +117,10 @@ namespace GardaTroService.Tests
         }
 
         [Fact]
-        public void QuitWhileTheSaleWaitsOnTheTerminalAbortsTheWorker()
+        public async Task QuitWhileTheSaleWaitsOnTheTerminalAbortsTheSaleAndTheWorkerServesTheNextSale()
         {
             NorrimexPipe.Program.Send(Cryptography.AES.EncryptStreamDataOut(DataIn("20.00")), "QUIT");
-            worker_waits = false;
+            Task<DataOut> next = Task.Run(() => Sale(Cryptography.AES.EncryptStreamDataOut(DataIn("3"))));
 
             string log = "";
             for (Stopwatch waited = Stopwatch.StartNew(); !log.Contains("Main Thread Aborted.") && waited.ElapsedMilliseconds < 10000; Thread.Sleep(100))
@@ -121,6 +130,8 @@ namespace GardaTroService.Tests
 
             Assert.Contains("Quit message received from Norrimex.\n", log);
             Assert.Contains("Main Thread Aborted.", log);
+            Assert.Same(next, await Task.WhenAny(next, Task.Delay(20000)));
+            Assert.True((await next).transaction_approved);
         }
 
         static string Read(string path)
