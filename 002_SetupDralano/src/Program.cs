@@ -6,6 +6,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Security.AccessControl;
+using System.ComponentModel;
+using System.Threading.Tasks;
 
 namespace SetupDralano
 {
@@ -28,7 +30,14 @@ namespace SetupDralano
                 ProcessStartInfo startInfo = new ProcessStartInfo(exeName);
                 startInfo.UseShellExecute = true;
                 startInfo.Verb = "runas";
-                Process.Start(startInfo);
+                try
+                {
+                    Process.Start(startInfo);
+                }
+                catch (Win32Exception)
+                {
+                    Console.WriteLine("Setup needs administrator rights.");
+                }
                 Environment.Exit(0);
             }
         }
@@ -58,14 +67,9 @@ namespace SetupDralano
 
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                         dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
-                                                                                    FileSystemRights.WriteData |
-                                                                                    FileSystemRights.AppendData |
                                                                                     FileSystemRights.ReadExtendedAttributes |
-                                                                                    FileSystemRights.WriteExtendedAttributes |
                                                                                     FileSystemRights.ExecuteFile |
                                                                                     FileSystemRights.ReadAttributes |
-                                                                                    FileSystemRights.WriteAttributes |
-                                                                                    FileSystemRights.Delete |
                                                                                     FileSystemRights.ReadPermissions |
                                                                                     FileSystemRights.Synchronize,
                                                                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -95,14 +99,9 @@ namespace SetupDralano
                         DirectorySecurity dSecurity = Directory.GetAccessControl(path);
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                         dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
-                                                                                    FileSystemRights.WriteData |
-                                                                                    FileSystemRights.AppendData |
                                                                                     FileSystemRights.ReadExtendedAttributes|
-                                                                                    FileSystemRights.WriteExtendedAttributes|
                                                                                     FileSystemRights.ExecuteFile|
                                                                                     FileSystemRights.ReadAttributes|
-                                                                                    FileSystemRights.WriteAttributes|
-                                                                                    FileSystemRights.Delete|
                                                                                     FileSystemRights.ReadPermissions|
                                                                                     FileSystemRights.Synchronize,
                                                                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -131,14 +130,9 @@ namespace SetupDralano
                         DirectorySecurity dSecurity = Directory.GetAccessControl(tools);
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                         dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
-                                                                                    FileSystemRights.WriteData |
-                                                                                    FileSystemRights.AppendData |
                                                                                     FileSystemRights.ReadExtendedAttributes |
-                                                                                    FileSystemRights.WriteExtendedAttributes |
                                                                                     FileSystemRights.ExecuteFile |
                                                                                     FileSystemRights.ReadAttributes |
-                                                                                    FileSystemRights.WriteAttributes |
-                                                                                    FileSystemRights.Delete |
                                                                                     FileSystemRights.ReadPermissions |
                                                                                     FileSystemRights.Synchronize,
                                                                                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -272,17 +266,20 @@ namespace SetupDralano
         }
         private static String runuCommand(string pth)
         {
-            Process process = new Process();
-            process.StartInfo.FileName = "cmd.exe";
-            process.StartInfo.Arguments = "/c \"" + pth + "\"";
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
-            process.Start();
-            string output = process.StandardOutput.ReadToEnd();
-            string err = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            return output + Environment.NewLine + err;
+            using (Process process = new Process())
+            {
+                process.StartInfo.FileName = "cmd.exe";
+                process.StartInfo.Arguments = "/c \"" + pth + "\"";
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.RedirectStandardError = true;
+                process.Start();
+                // Both pipes are drained at once, so a script that fills one doesn't block on it.
+                Task<string> err = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output + Environment.NewLine + err.Result;
+            }
 
         }
     }

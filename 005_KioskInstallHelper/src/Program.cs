@@ -27,7 +27,7 @@ namespace KioskInstallHelper
             {
                 using (PowerShell PowerShellInstance = PowerShell.Create())
                 {
-                    PowerShellInstance.AddScript("function write-host {}; Set-ExecutionPolicy Unrestricted; " + args[1] + " -Force;");
+                    PowerShellInstance.AddScript("function write-host {}; Set-ExecutionPolicy Unrestricted; & '" + args[1].Replace("'", "''") + "' -Force;");
 
                     // invoke execution on the pipeline (collecting output)
                     Collection<PSObject> PSOutput = PowerShellInstance.Invoke();
