@@ -19,6 +19,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -150,6 +151,10 @@ namespace PaymentGateways
 				catch (IOException)
 				{
 				}
+				catch (XmlException)
+				{
+					// A request it can't read ends the connection with no answer.
+				}
 			}
 		}
 
@@ -194,8 +199,9 @@ namespace PaymentGateways
 					{
 						session = sessions_.Contains(Parameter(uri, "SessKey") ?? "");
 					}
+					string amount = Parameter(uri, "Amount");
 					string args = session
-						? "<WidgetArgs><TxEventTyp>TxApproved</TxEventTyp><RespMsg>APPROVAL</RespMsg><TxID>" + Interlocked.Increment(ref tx_id_) + "</TxID><ErrCode>0</ErrCode><Mask>XXXXXXXXXXXX1111</Mask><cardType>VISA</cardType></WidgetArgs>"
+						? "<WidgetArgs><TxEventTyp>TxApproved</TxEventTyp><RespMsg>APPROVAL</RespMsg><ApprovedAmt>" + (string.IsNullOrEmpty(amount) ? "0" : (string)JObject.Parse(amount)["totalAmt"]) + "</ApprovedAmt><TxID>" + Interlocked.Increment(ref tx_id_) + "</TxID><ErrCode>0</ErrCode><Mask>XXXXXXXXXXXX1111</Mask><cardType>VISA</cardType></WidgetArgs>"
 						: "<WidgetArgs><TxEventTyp>TxDeclined</TxEventTyp><RespMsg>DECLINED</RespMsg><ErrCode>1</ErrCode><ErrMsg>Invalid session key</ErrMsg></WidgetArgs>";
 					return "\"" + BitConverter.ToString(Encoding.UTF8.GetBytes(args)).Replace("-", "") + "\"";
 			}

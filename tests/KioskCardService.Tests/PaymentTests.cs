@@ -24,7 +24,7 @@ namespace KioskCardService.Tests
         {
             Portal.Answer("kiosk_payment_query.php", "<KioskPaymentQuery><KioskPaymentQueryResult>SUCCESS</KioskPaymentQueryResult><KioskGardaTroEnvironment>" + environment
                 + "</KioskGardaTroEnvironment><KioskGardaTroAccount>ACC</KioskGardaTroAccount><KioskGardaTroToken>TOK</KioskGardaTroToken><KioskGardaTroMerchant>123</KioskGardaTroMerchant><KioskGardaTroRefId>" + refId
-                + "</KioskGardaTroRefId><KioskGardaTroFirstName>Stan</KioskGardaTroFirstName><KioskGardaTroLastName>Marsh</KioskGardaTroLastName><KioskGardaTroAmount>12.50</KioskGardaTroAmount><KioskGardaTroSessionKey>OpenEdge1</KioskGardaTroSessionKey><KioskGardaTroPaperless>" + paperless + "</KioskGardaTroPaperless>"
+                + "</KioskGardaTroRefId><KioskGardaTroFirstName>Stan</KioskGardaTroFirstName><KioskGardaTroLastName>Marsh</KioskGardaTroLastName><KioskGardaTroAddress1>1 Main St &amp; 2nd Ave</KioskGardaTroAddress1><KioskGardaTroAmount>12.50</KioskGardaTroAmount><KioskGardaTroSessionKey>OpenEdge1</KioskGardaTroSessionKey><KioskGardaTroPaperless>" + paperless + "</KioskGardaTroPaperless>"
                 + "<KioskGardaTroSuccessRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_success.php%3Fpaid%3D1</KioskGardaTroSuccessRedirect><KioskGardaTroFailRedirect>http%3A%2F%2F127.0.0.1%3A8370%2Fportal%2Fkiosk_payment_failure.php%3Fpaid%3D0</KioskGardaTroFailRedirect></KioskPaymentQuery>");
             KioskEPGrab grab = new KioskEPGrab();
             grab.StartPost(config, log);
@@ -32,12 +32,13 @@ namespace KioskCardService.Tests
         }
 
         /// <summary>
-        /// A config that an earlier sale has left with the failure address.
+        /// A config that an earlier sale has left with its failure address and result parameters.
         /// </summary>
         static Config AfterASale()
         {
             Config config = Settings();
             config.postURIEPFailure = "http://127.0.0.1:8370/portal/kiosk_payment_failure.php?paid=0";
+            config.postAdditionalParams = "&tracker_id=55&ep_result=earlier";
             return config;
         }
 
@@ -71,17 +72,19 @@ namespace KioskCardService.Tests
             Assert.True(result.transaction_approved);
             Assert.Equal(12.50M, result.transaction_amount);
             Assert.Equal("Stan", result.first_name);
+            Assert.Contains("\"gardatro_token\":\"****\"", LogText());
+            Assert.DoesNotContain("\"gardatro_token\":\"TOK\"", LogText());
         }
 
         [Fact]
-        public void SdkSaleWithoutTrackerIdTakesTheFailurePost()
+        public void SdkSaleWithoutTrackerIdRunsAndPostsNoneOfAnEarlierSalesParameters()
         {
             Config config = AfterASale();
 
             new GardaTroSDK(Grab(config, "GARDATRO SDK", "1234"), config, log).Launch();
 
-            Assert.DoesNotContain(Success, Portal.Pages());
-            Assert.StartsWith("paid=0&sdk_response=Exception GardaTroSDK::Launch(): System.FormatException", Decoded(Failure));
+            Assert.Equal("kiosk_scanner_id=kiosk1", Portal.Body(Result));
+            Assert.StartsWith("paid=1&tracker_id=0&ep_result=", Portal.Body(Success));
         }
 
         [Fact]
@@ -116,7 +119,7 @@ namespace KioskCardService.Tests
         {
             Config config = Settings();
 
-            new GardaTroAjax(Grab(config, "GARDATRO DIRECT TEST", "1234T56"), config, log).Launch();
+            new GardaTroAjax(Grab(config, "GARDATRO DIRECT", "1234T56"), config, log).Launch();
 
             Assert.DoesNotContain(Failure, Portal.Pages());
             Assert.Matches("^kiosk_scanner_id=kiosk1&session_key=[0-9a-f]{32}$", Portal.Body(Result));
@@ -124,6 +127,13 @@ namespace KioskCardService.Tests
             DataOut result = EpResult(Success);
             Assert.Equal(7, result.event_type);
             Assert.Contains("<TxID>" + result.transaction_id + "</TxID>", LogText());
+            Assert.Equal(12.50M, result.transaction_amount);
+            Assert.DoesNotContain("\"gardatro_token\":\"TOK\"", LogText());
+
+            new GardaTroAjax(Grab(config, "GARDATRO DIRECT", "1234"), config, log).Launch();
+
+            Assert.Matches("^kiosk_scanner_id=kiosk1&session_key=[0-9a-f]{32}$", Portal.Body(Result));
+            Assert.StartsWith("paid=1&tracker_id=0&ep_result=", Portal.Body(Success));
         }
 
         [Fact]

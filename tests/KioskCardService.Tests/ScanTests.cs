@@ -80,6 +80,37 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
+        public void InsuranceCardWhoseImageCantBeReadIsPostedWithTheScanError()
+        {
+            Config config = Settings();
+            Portal.Answer("kiosk_scan_query.php", "<KioskScanQuery><KioskScanQueryResult>SUCCESS</KioskScanQueryResult><KioskScanType>1</KioskScanType><KioskScanGUID>guid-5</KioskScanGUID><KioskScanSessionId>session-5</KioskScanSessionId></KioskScanQuery>");
+            KioskQuery query = new KioskQuery();
+            query.StartPost(config, log);
+            KioskPost post = new KioskPost(query);
+            post.SetScanInfo(new AcuantCardScan.ScanInfo { image = @"C:\norrimex\ocr\ocr.jpg", errorMessage = "No card" });
+
+            post.StartPost(config, log);
+
+            Assert.StartsWith("kiosk_scanner_id=kiosk1&kiosk_scan_session_id=session-5&kiosk_scan_guid=guid-5&kiosk_scan_error=", Portal.Body("kiosk_scan_post.php"));
+        }
+
+        [Fact]
+        public void PortalAnswersWithContentAfterTheirRootStartNoScanAndNoSale()
+        {
+            Config config = Settings();
+            Portal.Answer("kiosk_scan_query.php", "<KioskScanQuery><KioskScanQueryResult>SUCCESS</KioskScanQueryResult></KioskScanQuery><br/>");
+            Portal.Answer("kiosk_payment_query.php", "<KioskPaymentQuery><KioskPaymentQueryResult>SUCCESS</KioskPaymentQueryResult></KioskPaymentQuery><br/>");
+            KioskQuery query = new KioskQuery();
+            KioskEPGrab grab = new KioskEPGrab();
+
+            query.StartPost(config, log);
+            grab.StartPost(config, log);
+
+            Assert.False(query.success);
+            Assert.False(grab.success);
+        }
+
+        [Fact]
         public void KioskSimulatorQueriesServiceSimTxtAndWritesImagetestHtml()
         {
             Config config = Settings("simulatorMode", "3");

@@ -8,6 +8,11 @@ namespace KioskCardService.Tests
 {
     public class ServiceTests : KioskTest
     {
+        class Service : CardService
+        {
+            public void Stop() { OnStop(); }
+        }
+
         [Fact]
         public void ServiceConfigIsReadAndValidated()
         {
@@ -64,14 +69,17 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
-        public void ConsoleStartRunsOnStartFirst()
+        public void ConsoleStartRunsOnStartFirstAndAStopBeforeStartupEndedStillSavesTheLog()
         {
             Settings();
+            Service service = new Service();
 
             // Under Mono, OnStart stops where the bin2 folder's ACL is set.
-            Assert.Throws<NotImplementedException>(() => new CardService().TestStartupAndStop(new string[0]));
+            Assert.Throws<NotImplementedException>(() => service.TestStartupAndStop(new string[0]));
+            service.Stop();
 
             Assert.Contains("Maintaining permissions on bin2 directory...", Read(@"c:\norrimex\ocr_service\startupLog.txt"));
+            Assert.Contains("Service stopped!", Read(Directory.GetFiles(folder, "*serviceLog.txt.*.txt").Single()));
         }
     }
 }

@@ -65,6 +65,19 @@ namespace KioskCardService.Tests
         }
 
         [Fact]
+        public void FailedDownloadEndsMaintenanceMode()
+        {
+            Config config = Settings("infoURIServicePackage", "http://127.0.0.1:1/portal/SetupKioskCard.exe");
+            Portal.Answer("KioskVersion.xml", "<KioskVersion><Service value=\"239021\" /></KioskVersion>");
+            KioskMaintenanceMode maintenance = new KioskMaintenanceMode();
+
+            Assert.Empty(new UpdateController(new UpdateHistory(@"c:\norrimex\ocr_service\", "updateHistory.xml"), maintenance, config, log).DoUpdate());
+
+            Assert.False(maintenance.maintOn);
+            Assert.Equal("kiosk_scanner_id=kiosk1&kiosk_maintenance_on=0&kiosk_maintenance_pw=MAINTENANCE_PASSWORD_PLACEHOLDER", Portal.Body(Maintenance));
+        }
+
+        [Fact]
         public void NoNewerVersionUpdatesNothing()
         {
             Config config = Settings();

@@ -164,7 +164,7 @@ namespace AcuantCardScan
         public string rxGroup { get { return m_rxGroup; } set { m_rxGroup = value; } }
 
         private List<ScanAddr> m_insAddr = new List<ScanAddr>();
-        public List<ScanAddr> insAddr { get { return m_insAddr; } set { m_insAddr.AddRange(value); } }
+        public List<ScanAddr> insAddr { get { return m_insAddr; } set { m_insAddr = value; } }
 
         private string m_payerId = "";
         public string payerId { get { return m_payerId; } set { m_payerId = value; } }

@@ -45,6 +45,7 @@ namespace KioskCardService
 
       if ( kioskEPGrab.success == true )
       {
+        GardaTroPipe swipePipe = null;
         try
         {
           log.AppendString( VerboseLevel.verboseLog, "GardaTro Grab Success!" );
@@ -99,6 +100,8 @@ namespace KioskCardService
           ProcessCreation.NativeWin32.PROCESS_INFORMATION processInformation;
           if ( CreateProcess.CreateProcessAsAdminUser( sLocalDir, out processInformation ) == true )
           {
+            ProcessCreation.NativeWin32.CloseHandle( processInformation.hThread );
+            ProcessCreation.NativeWin32.CloseHandle( processInformation.hProcess );
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Format Data Out to Pipe" );
             GardaTroDataToSwipe gardaTroDataToSwipe = new GardaTroDataToSwipe( log );
 
@@ -135,7 +138,7 @@ namespace KioskCardService
             byte[] blockDataOut = GardaTroService.Cryptography.AES.EncryptStreamDataOut( gardaTroDataToSwipe.GenerateXml() );
 
             log.AppendString( VerboseLevel.verboseLog, "GardaTro Create Swipe Pipe" );
-            GardaTroPipe swipePipe = new GardaTroPipe( log );
+            swipePipe = new GardaTroPipe( log );
 
             // Connect must come before the write. The ready check only comes after the data has
             // been sent.
@@ -221,6 +224,7 @@ namespace KioskCardService
         catch( Exception ex )
         {
           log.AppendString( VerboseLevel.verboseLog, "GardaTro Browser App Exception " + ex.Message );
+          swipePipe?.Disconnect();
           throw ex;
         }
       }

@@ -53,6 +53,10 @@ namespace KioskCardService
                 try
                 {
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "GardaTroAjax::Launch(): Set Data In/Out");
+                    // Until the result is known, a failure goes to this sale's failure address
+                    // with none of an earlier sale's parameters.
+                    config_.postURIEPFailure = UrlEncoder.DecodeUrlString(grab_.failRedirect);
+                    config_.postAdditionalParams = "";
                     string data_ref_id = grab_.refId;
                     string data_tracker_id = "";
                     // The reference id can carry a tracker id after a 'T', e.g. "1234T56" gives
@@ -79,7 +83,10 @@ namespace KioskCardService
                     // Case-sensitive match, so an environment of "test" does not turn on test
                     // mode.
                     data_in_.test_mode = grab_.environment.Contains("TEST");
-                    data_in_.tracker_id = Int32.Parse(data_tracker_id);
+                    // Without a 'T' in the reference id the tracker id stays 0.
+                    int tracker_id;
+                    Int32.TryParse(data_tracker_id, out tracker_id);
+                    data_in_.tracker_id = tracker_id;
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Environment : " + data_in_.environment);
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Account     : " + data_in_.account_code);
@@ -107,11 +114,13 @@ namespace KioskCardService
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Authenticate New Session Key...");
                     string session_key = "";
-                    Authenticate(ref session_key);
+                    if (!Authenticate(ref session_key))
+                    {
+                        PostError("GardaTroAjax::Launch(): Authentication Failure");
+                        return;
+                    }
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Authenticated New Session Key [" + (string.IsNullOrEmpty(session_key) ? "" : "********") + "].");
-                    // Appended before the start post below so that post carries the session key;
-                    // if authentication fails, session_key stays "" and is still appended as an
-                    // empty value.
+                    // Appended before the start post below so that post carries the session key.
                     config_.postAdditionalParams += "&session_key=" + session_key;
 
                     //Post Start Transaction
@@ -161,9 +170,12 @@ namespace KioskCardService
 
                     eps_log_.Write("Serialize Data Out.");
                     string ep_result = JsonConvert.SerializeObject(data_out_);
-                    eps_log_.Write(ep_result);
+                    // The logs get the result with the token masked.
+                    JObject logged_result = JObject.FromObject(data_out_);
+                    logged_result["gardatro_token"] = string.IsNullOrEmpty(data_out_.gardatro_token) ? "" : "********";
+                    eps_log_.Write(logged_result.ToString(Newtonsoft.Json.Formatting.None));
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "POST Result Data:");
-                    kcs_log_.AppendString(VerboseLevel.verboseLog, ep_result);
+                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_result.ToString(Newtonsoft.Json.Formatting.None));
                     // The redirect addresses arrive URL-encoded and must be decoded before they
                     // are used as post targets.
                     config_.postURIEPSuccess = UrlEncoder.DecodeUrlString(grab_.successRedirect);
@@ -232,7 +244,7 @@ namespace KioskCardService
         {
             kcs_log_.AppendString(VerboseLevel.alwaysLog, message);
             // Appends to whatever postAdditionalParams already holds, so a failure before the
-            // result parameters are set still carries the session_key parameter.
+            // result parameters are set still carries this sale's session_key parameter.
             config_.postAdditionalParams += "&sdk_response=" + UrlEncoder.EncodeUrlString(message);
             KioskEPFailure kep_failure = new KioskEPFailure();
             kep_failure.StartPost(config_, kcs_log_);

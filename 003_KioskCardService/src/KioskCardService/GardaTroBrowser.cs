@@ -144,6 +144,9 @@ namespace KioskCardService
 					// fails, an error is posted and no pipe is made.
 					if (ProcessCreation.CreateProcess.CreateProcessAsAdminUser( sBrowserExecutable, out process_info ))
 					{
+						ProcessCreation.NativeWin32.CloseHandle( process_info.hThread );
+						ProcessCreation.NativeWin32.CloseHandle( process_info.hProcess );
+
 						// Generate data out for GardaTro
 						//
 						log.AppendString(VerboseLevel.verboseLog, "GardaTro Format Data Out to Pipe");
@@ -196,14 +199,16 @@ namespace KioskCardService
 
 						SwipePipe.WriteBlockDataOut( encrypted );
 
-						// If the app never signals ready, the error post is sent and Result()
-						// still runs, so a second post from Result() can follow.
+						// Only an app that signals ready has a result to read; otherwise the error
+						// post is the only post and the pipe is released.
 						if (SwipePipe.PeekForReady())
 						{
 							KioskEPResult epSendStart = new KioskEPResult();
 							epSendStart.StartPost(config, log);
 
 							log.AppendString(VerboseLevel.verboseLog, @"GardaTro Browser App Ready!");
+
+							Result();
 						}
 						else
 						{
@@ -213,9 +218,9 @@ namespace KioskCardService
 										 EPError.StartPost(config, log);
 
 							log.AppendString(VerboseLevel.alwaysLog, @"Unable to start GardaTro!");
-						}
 
-						Result();
+							SwipePipe.Disconnect();
+						}
 					}
 					else
 					{
@@ -230,6 +235,7 @@ namespace KioskCardService
 				catch ( Exception e )
 				{
 					log.AppendString(VerboseLevel.alwaysLog, "GardaTro Browser App Exception " + e.Message);
+					SwipePipe?.Disconnect();
 					throw e;
 				}
 			}
@@ -269,8 +275,8 @@ namespace KioskCardService
 
 					log.AppendString(VerboseLevel.verboseLog, "GardaTro Browser App " + dataIn.sTransactionResult);
 
-					// An empty raw result is only logged here. The IndexOf calls below then return
-					// -1, Substring throws, and the exception is rethrown without any post.
+					// An empty raw result is only logged here; the result is posted below with an
+					// empty message and id.
 					if ( dataIn.sRawResults.Length == 0 )
 					{
 						log.AppendString( VerboseLevel.alwaysLog, "GardaTro Transaction Error!");
@@ -296,17 +302,22 @@ namespace KioskCardService
 					//
 					log.AppendString(VerboseLevel.verboseLog, "Transaction Results: [" + dataIn.sRawResults + "]" );
 
-					// The raw results must contain "&m=" followed later by "&i=". If either is
-					// missing or they are in the other order, Substring throws.
+					// The raw results contain "&m=" followed later by "&i=". If either is missing
+					// or they are in the other order, the message and id stay empty.
 					int iMessageStart       = dataIn.sRawResults.IndexOf( "&m=" );
 					int iIdStart            = dataIn.sRawResults.IndexOf( "&i=" );
-						
+					string sMessageToEncode = "";
+					string sIdToEncode      = "";
+
 					// Example: for "r=1&m=Approved ok&i=123", iMessageStart is 3 and iIdStart is
 					// 17, so the message is taken from index 6 with length 17-3-3 = 11, giving
 					// "Approved ok". The id is taken from index 20, giving "123".
-					string sMessageToEncode = dataIn.sRawResults.Substring(       iMessageStart + 3,     iIdStart - iMessageStart - 3 );
+					if ( iMessageStart >= 0 && iIdStart >= iMessageStart + 3 )
+					{
+						sMessageToEncode = dataIn.sRawResults.Substring(       iMessageStart + 3,     iIdStart - iMessageStart - 3 );
 
-					string sIdToEncode      = dataIn.sRawResults.Substring(       iIdStart      + 3 );
+						sIdToEncode      = dataIn.sRawResults.Substring(       iIdStart      + 3 );
+					}
 
 					string sMessageEncoded  = UrlEncoder.EncodeUrlString( sMessageToEncode );
 

@@ -64,18 +64,16 @@ namespace KioskCardService
       {
         HttpWebRequest request = WebRequest.Create( sRequest ) as HttpWebRequest;
 
-        HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-        StreamReader sr = new StreamReader( response.GetResponseStream(), Encoding.UTF8 );
-        String sResponse = sr.ReadToEnd();
-        // The response is closed before the reader. If GetResponse throws, nothing here is
-        // disposed.
-        response.Close();
-        sr.Close();
-
-        return sResponse;
+        using ( HttpWebResponse response = request.GetResponse() as HttpWebResponse )
+        using ( StreamReader sr = new StreamReader( response.GetResponseStream(), Encoding.UTF8 ) )
+        {
+          return sr.ReadToEnd();
+        }
       }
       catch ( Exception ex )
       {
+        // An error status comes with its response, which is closed here.
+        ( ex as WebException )?.Response?.Close();
         mLog.AppendString( VerboseLevel.verboseLog, "Caught Exception on Verifone Request: " + ex.Message );
         return "";
       }

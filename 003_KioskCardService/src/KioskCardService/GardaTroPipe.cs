@@ -74,8 +74,8 @@ namespace KioskCardService
                 if (SwipePipeServer.IsConnected)
                 {
                     SwipePipeServer.Flush();
-                    SwipePipeServer.Close();
                 }
+                SwipePipeServer.Close();
             }
             catch (Exception e)
             {
@@ -96,6 +96,7 @@ namespace KioskCardService
             {
                 SwipePipeWriter = new StreamWriter(SwipePipeServer);
                 SwipePipeWriter.Write(sDataOut);
+                SwipePipeWriter.Flush();
             }
             catch (Exception e)
             {
@@ -134,6 +135,8 @@ namespace KioskCardService
         {
             try
             {
+                // Nothing read leaves no data, not the previous block.
+                DataFromSwipe = new byte[0];
                 byte[] bSize = new byte[4];
                 int iDataSize = 0;
                 Task.Run(() =>
@@ -147,8 +150,16 @@ namespace KioskCardService
                 log.AppendString(VerboseLevel.verboseLog, "GardaTro Pipe ReadBlockDataIn Data Size " + iDataSize.ToString());
                 if ((iDataSize > 0) && (SwipePipeServer.IsConnected))
                 {
-                    DataFromSwipe = new byte[iDataSize];
-                    SwipePipeServer.Read(DataFromSwipe, 0, iDataSize);
+                    byte[] aData = new byte[iDataSize];
+                    // A block can take more than one read; a pipe that ends early leaves no data.
+                    for (int iRead = 0, iCount; iRead < iDataSize; iRead += iCount)
+                    {
+                        if ((iCount = SwipePipeServer.Read(aData, iRead, iDataSize - iRead)) <= 0)
+                        {
+                            throw new EndOfStreamException();
+                        }
+                    }
+                    DataFromSwipe = aData;
                 }
                     return DataFromSwipe;
             }
@@ -183,6 +194,16 @@ namespace KioskCardService
                         bReturnCode = false;
                         bDataAvaialble = false;
                     }
+                    else if (a == 5)
+                    {
+                        // Any other word is no answer.
+                        bDataAvaialble = false;
+                    }
+                }
+                else
+                {
+                    // The client has closed the pipe.
+                    bDataAvaialble = false;
                 }
                 Thread.Sleep(1000);
             }
@@ -197,7 +218,7 @@ namespace KioskCardService
             {
                 byte[] availableBytes = new byte[4];
                 uint a = 0, b = 0, c = 0;
-                bDataAvaialble = NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 4, ref a, ref b, ref c);
+                bDataAvaialble = NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 4, ref a, ref b, ref c) && b > 0;
                 Thread.Sleep(1000);
             }
         }

@@ -5,6 +5,7 @@ using System.Text;
 
 using GardaTroService;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace KioskCardService
 {
@@ -53,6 +54,11 @@ namespace KioskCardService
                 {
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "GardaTroSDK::Launch(): Set Data In/Out");
 
+                    // Until the result is known, a failure goes to this sale's failure address
+                    // with none of an earlier sale's parameters.
+                    config_.postURIEPFailure = UrlEncoder.DecodeUrlString(grab_.failRedirect);
+                    config_.postAdditionalParams = "";
+
                     string refidstr = grab_.refId;
                     string trackeridstr = "";
                     // refId may carry the tracker id after a 'T': "1234T56" gives ref id "1234"
@@ -81,9 +87,10 @@ namespace KioskCardService
                     // Case-sensitive match, so "test" does not turn on test mode. A null
                     // environment throws here and is reported by the catch below.
                     data_in_.test_mode = grab_.environment.Contains("TEST");
-                    // Without a 'T' in refId the tracker id is empty, so Int32.Parse throws before
-                    // the sale starts and the catch reports it through PostError.
-                    data_in_.tracker_id = Int32.Parse(trackeridstr);
+                    // Without a 'T' in refId the tracker id is empty and stays 0.
+                    int tracker_id;
+                    Int32.TryParse(trackeridstr, out tracker_id);
+                    data_in_.tracker_id = tracker_id;
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Environment : " + data_in_.environment);
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Account     : " + data_in_.account_code);
@@ -144,14 +151,16 @@ namespace KioskCardService
 
                     eps_log_.Write("Serialize Data Out.");
                     string jason_txt = JsonConvert.SerializeObject(data_out_);
-                    eps_log_.Write(jason_txt);
+                    // The logs get the result with the token masked.
+                    JObject logged_result = JObject.FromObject(data_out_);
+                    logged_result["gardatro_token"] = String.IsNullOrEmpty(data_out_.gardatro_token) ? "" : "****";
+                    eps_log_.Write(logged_result.ToString(Formatting.None));
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "POST Result Data:");
-                    kcs_log_.AppendString(VerboseLevel.verboseLog, jason_txt);
+                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_result.ToString(Formatting.None));
 
                     // The success and failure URLs come per sale from the grab's redirects. Plain
-                    // assignment to postAdditionalParams drops whatever an earlier sale left
-                    // there.
+                    // assignment to postAdditionalParams drops what the start post carried.
                     config_.postURIEPSuccess = UrlEncoder.DecodeUrlString(grab_.successRedirect);
                     config_.postURIEPFailure = UrlEncoder.DecodeUrlString(grab_.failRedirect);
                     config_.postAdditionalParams = "&tracker_id="+ data_out_.tracker_id;
@@ -217,9 +226,8 @@ namespace KioskCardService
         }
 
         /// <summary>
-        /// Appends to postAdditionalParams rather than replacing it. If the exception came before
-        /// this sale set the failure URL and parameters, the values left by an earlier sale or the
-        /// empty defaults are used. The result of this post is not checked.
+        /// Appends to postAdditionalParams rather than replacing it, so the failure post carries
+        /// this sale's parameters set so far. The result of this post is not checked.
         /// </summary>
         public void PostError(string message)
         {

@@ -69,16 +69,11 @@ namespace KioskCardService
 			{
 				HttpWebRequest req = WebRequest.Create( sRequest ) as HttpWebRequest; 
 			
-				HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
-		
-				StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8);
-		
-				String response = sr.ReadToEnd();
-
-				resp.Close();
-				sr.Close();
-			
-				return response;
+				using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
+				using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+				{
+					return sr.ReadToEnd();
+				}
 			}
 			catch (Exception Ex)
 			{

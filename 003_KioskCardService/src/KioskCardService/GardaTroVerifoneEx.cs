@@ -6,6 +6,7 @@ using System.Threading;
 using System.IO;
 
 using GardaTroService;
+using Newtonsoft.Json;
 
 
 namespace KioskCardService
@@ -134,11 +135,11 @@ namespace KioskCardService
 
            string Request = "https://localhost:8031/VerifoneSVC/service/GetEmvJson?" + 
               "SessKey=" + session_key + 
-              "&AcctHolderJson=" + "" +
-              "&EndCustJson=" + "" + 
-              "&PurchDetailsJson=" + "" + 
+              "&AcctHolderJson=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(person)) +
+              "&EndCustJson=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(person)) + 
+              "&PurchDetailsJson=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(purchDetails)) + 
               "&MerchID=" + data_in_.merchant_id + 
-              "&Amount=";
+              "&Amount=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(amount));
 
            log_.AppendString(VerboseLevel.verboseLog, "Verifone EMV request: " + Request);
 
@@ -169,16 +170,11 @@ namespace KioskCardService
             {
                 HttpWebRequest req = WebRequest.Create(request) as HttpWebRequest;
 
-                HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
-
-                StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8);
-
-                String response = sr.ReadToEnd();
-
-                resp.Close();
-                sr.Close();
-
-                return response;
+                using (HttpWebResponse resp = req.GetResponse() as HttpWebResponse)
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    return sr.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {

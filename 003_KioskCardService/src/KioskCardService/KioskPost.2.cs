@@ -11,9 +11,11 @@ namespace KioskCardService
         private void ResizeImage(Config config, Log log)
         {
             //logging for some fairly low level stuff
+            System.Drawing.Image img = null;
+            System.Drawing.Bitmap destImage = null;
             try 
             { 
-                System.Drawing.Image img = System.Drawing.Image.FromFile(m_image);
+                img = System.Drawing.Image.FromFile(m_image);
 
                 //width and height of the new image, currently shrink just to provide smaller file, tried 500, 640
                 int newWidth = 500;
@@ -21,7 +23,7 @@ namespace KioskCardService
 
                 //define the sizing and quality rectangle and set the resolution
                 System.Drawing.Rectangle destRect = new System.Drawing.Rectangle(0, 0, newWidth, newHeight);
-                System.Drawing.Bitmap destImage = new System.Drawing.Bitmap(newWidth, newHeight);
+                destImage = new System.Drawing.Bitmap(newWidth, newHeight);
                 destImage.SetResolution(img.HorizontalResolution, img.VerticalResolution);
 
                 //start rendering pipeline - doubt this makes any difference do to the small size with regards to this algorithm
@@ -64,6 +66,11 @@ namespace KioskCardService
             catch(Exception e)
             {
                 log.AppendString(VerboseLevel.verboseLog, "Unable to resize, error: " + e.Message);
+            }
+            finally
+            {
+                img?.Dispose();
+                destImage?.Dispose();
             }
         }
 

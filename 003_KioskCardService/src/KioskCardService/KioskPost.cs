@@ -66,8 +66,9 @@ namespace KioskCardService
             {
                 parameters = BuildParameters(config, m_query, false);
             }
-            catch (ArgumentOutOfRangeException ex)
+            catch (Exception ex)
             {
+                // A date that doesn't convert or an image file that can't be read both end here.
                 // Status must be set to failure before the rebuild, because BuildParameters adds
                 // kiosk_scan_error only on failure. The rebuild leaves out the XML, so the server
                 // still gets the ids plus the exception message.

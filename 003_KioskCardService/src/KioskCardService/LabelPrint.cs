@@ -126,6 +126,7 @@ namespace KioskCardService
 
             e.Graphics.DrawString(m_lg.patientName, m_textFont, Brushes.Black, line, format);
             line.Y += sizeText.Height;
+            format.Dispose();
         }
     }
 }

@@ -45,18 +45,20 @@ namespace KioskCardService
             // case-sensitively, and the search stops at the first match.
             PrintQueue printQueue = null;
             // Define a LocalPrintServer instance.
-            LocalPrintServer localPrintServer = new LocalPrintServer();
-
-            // Get the print queues contained on the Local PrintServer,
-            // and extract all print queues.
-            System.Collections.IEnumerator printQueueEnumerator = localPrintServer.GetPrintQueues().GetEnumerator();
-            while (printQueueEnumerator.MoveNext())
+            using (LocalPrintServer localPrintServer = new LocalPrintServer())
+            using (PrintQueueCollection printQueues = localPrintServer.GetPrintQueues())
             {
-                printQueue = (PrintQueue)printQueueEnumerator.Current;
-                // Extract the local print queue properties.
-                if (ExtractInfo(printQueue))
+                // Get the print queues contained on the Local PrintServer,
+                // and extract all print queues.
+                System.Collections.IEnumerator printQueueEnumerator = printQueues.GetEnumerator();
+                while (printQueueEnumerator.MoveNext())
                 {
-                    return true;
+                    printQueue = (PrintQueue)printQueueEnumerator.Current;
+                    // Extract the local print queue properties.
+                    if (ExtractInfo(printQueue))
+                    {
+                        return true;
+                    }
                 }
             }
 

@@ -188,6 +188,7 @@ namespace KioskCardService
             // Two line heights separate the header from the payment lines.
             line.Y = line.Y + (int)(sizeText.Height*m_headerPaymentSpacer); 
 
+            format.Dispose();
             return line;
         }
 
@@ -475,8 +476,8 @@ namespace KioskCardService
             int labelTransValLeftX = (printWidth - widthPaymentInfo) / 2;
 
             // On entry line.X is the value column X set by the previous section. The centered
-            // lines here are centered about that X.
-            float labelsignatureLeftX = line.X;
+            // lines here are centered about the page center, as the header is.
+            float labelsignatureLeftX = printWidth / 2;
             line.Y = line.Y + sizeText.Height;
 
             if (m_rg.emvMerchantId.Length > 0)
@@ -520,6 +521,7 @@ namespace KioskCardService
                 line.Y = line.Y + sizeText.Height;
             }
 
+            format.Dispose();
             return line;
         }
     }

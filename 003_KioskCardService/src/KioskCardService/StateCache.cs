@@ -100,7 +100,10 @@ namespace KioskCardService
 
             if(save)
             {
-                Write();
+                if (!Write())
+                {
+                    return false;
+                }
                 m_log.AppendString(VerboseLevel.verboseLog, "Status Cache Saved!");
                 OutputToLog();
             }

@@ -99,7 +99,7 @@ namespace KioskCardService
             m_history.Write(m_log);
 
             //the service installer restarts us, otherwise leave maintenance now
-            if (updated.Any() && !updated.Contains(UpdateItemType.Service))
+            if (updateItems.Any() && !updated.Contains(UpdateItemType.Service))
             {
                 m_maintMode.installOn = false;
                 m_maintMode.StartPost(m_config, m_log);

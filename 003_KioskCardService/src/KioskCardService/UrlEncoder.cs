@@ -18,16 +18,15 @@ namespace KioskCardService
             //default string builder 16 units returns String.Empty
             var sb = new StringBuilder();
 
-            for (int stringLength = url.Length / maxLength, i = 0; i <= stringLength; i++)
+            for (int start = 0, length; start < url.Length; start += length)
             {
-                if (i < stringLength)
+                length = Math.Min(maxLength, url.Length - start);
+                // A surrogate pair is kept whole in one chunk.
+                if (start + length < url.Length && char.IsHighSurrogate(url[start + length - 1]))
                 {
-                    sb.Append(Uri.EscapeDataString(url.Substring(maxLength * i, maxLength)));
+                    length--;
                 }
-                else
-                {
-                    sb.Append(Uri.EscapeDataString(url.Substring(maxLength * i)));
-                }
+                sb.Append(Uri.EscapeDataString(url.Substring(start, length)));
             }
 
             return sb.ToString();
@@ -40,10 +39,7 @@ namespace KioskCardService
         /// <returns></returns>
         public static string DecodeUrlString(string url)
         {
-            string newUrl;
-            while ((newUrl = Uri.UnescapeDataString(url)) != url)
-                url = newUrl;
-            return newUrl;
+            return Uri.UnescapeDataString(url);
         }
     }
 }

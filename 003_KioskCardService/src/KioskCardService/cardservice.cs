@@ -289,7 +289,8 @@ namespace KioskCardService
             
             m_log.AppendString(VerboseLevel.alwaysLog, "Startup successful:");
 
-            m_lastUpdateCheck = DateTime.Now;
+            // No check has run yet, so the first one is due on the day the service starts.
+            m_lastUpdateCheck = DateTime.Now.AddDays(-1);
             m_updateTimer = new System.Timers.Timer(m_config.updateCheckTick);
             m_updateTimer.Elapsed += new ElapsedEventHandler(OnUpdateTick);
             m_updateTimer.Enabled = true;
@@ -402,8 +403,8 @@ namespace KioskCardService
 		protected override void OnStop()
 		{
 			// Saved before cleanup so a shutdownForUpdate set by ProcessUpdates survives the
-			// restart.
-			m_stateCache.CheckToSave();
+			// restart. A stop before FinalizeStartup has no cache yet.
+			m_stateCache?.CheckToSave();
 
 			Cleanup();
 
@@ -604,7 +605,7 @@ namespace KioskCardService
             DateTime now = DateTime.Now;
             UpdateHistoryItem lastUpdate = m_updateHistory.GetLatestUpdate();
 
-            if (yesterday.Date < m_lastUpdateCheck.Date)
+            if (m_lastUpdateCheck.Date < now.Date)
             {
                 if (lastUpdate.itemType != UpdateItemType.Invalid)
                 {
@@ -639,10 +640,10 @@ namespace KioskCardService
                 // and one at 01:55 does not.
                 if (yesterday.TimeOfDay > m_config.updateCheckTime)
                 {
-                    // Moving m_lastUpdateCheck back to yesterday makes the date test above fail on
-                    // the following ticks. This keeps ProcessUpdates from repeating on every tick
-                    // past the check time.
-                    m_lastUpdateCheck = yesterday;
+                    // Setting m_lastUpdateCheck to today makes the date test above fail on the
+                    // following ticks of today and pass again tomorrow. This keeps ProcessUpdates
+                    // from repeating on every tick past the check time.
+                    m_lastUpdateCheck = now;
 
                     ProcessUpdates();
 

@@ -155,6 +155,11 @@ namespace KioskCardService
                 log.AppendString(VerboseLevel.alwaysLog, "Caught argument out of range exception parsing post response: " + e.Message);
                 m_result = "";
             }
+            catch (XmlException e)
+            {
+                log.AppendString(VerboseLevel.alwaysLog, "Caught XML exception parsing post response: " + e.Message);
+                m_result = "";
+            }
         }
     }
 
@@ -518,9 +523,10 @@ namespace KioskCardService
 
         private void OnRetryTick(Object source, ElapsedEventArgs e)
         {
-            // Disabling first keeps the timer from firing every 30 seconds while the retry runs. A
-            // retry that fails again sets up its own timer in Post.
-            m_retryTimer.Enabled = false;
+            // Disabling the timer that fired keeps it from firing every 30 seconds, even when a later
+            // failure has put a newer timer in m_retryTimer. A retry that fails again sets up its
+            // own timer in Post.
+            ((System.Timers.Timer)source).Enabled = false;
             // The counter is never reset, so it counts retries over the whole life of this object,
             // not per outage.
             m_retryCtr++;
@@ -748,6 +754,11 @@ namespace KioskCardService
             catch (ArgumentOutOfRangeException e)
             {
                 log.AppendString(VerboseLevel.alwaysLog, "Caught argument out of range exception parsing query response: " + e.Message);
+                m_result = "";
+            }
+            catch (Exception e) when (e is XmlException || e is FormatException)
+            {
+                log.AppendString(VerboseLevel.alwaysLog, "Caught exception parsing query response: " + e.Message);
                 m_result = "";
             }
         }

@@ -81,7 +81,7 @@ namespace KioskCardService.OpenEdge
                 try {
                     log_.AppendString(VerboseLevel.verboseLog, "Tracker ID:" + grab_.refId);
 
-                    http_request_ = this.host_ + this.port_ + this.uri_initialize_ + GenerateXml();
+                    http_request_ = this.host_ + this.port_ + this.uri_initialize_ + UrlEncoder.EncodeUrlString(GenerateXml());
 
                     config_.postAdditionalParams = "&tracker_id=" + grab_.refId;
                     config_.postAdditionalParams += "&edge_request=" + UrlEncoder.EncodeUrlString(http_request_);
@@ -95,7 +95,7 @@ namespace KioskCardService.OpenEdge
                     }
 
                     GetRcmPortXml();
-                    http_request_ = this.host_ + this.port_ + this.uri_initialize_ + xml_request.OuterXml;
+                    http_request_ = this.host_ + this.port_ + this.uri_initialize_ + UrlEncoder.EncodeUrlString(xml_request.OuterXml);
 
                     var post_task = new KioskEPResult();
                     post_task.StartPost(config_, log_);
@@ -338,7 +338,7 @@ namespace KioskCardService.OpenEdge
         {
             if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(grab_.token))
                 return text;
-            return text.Replace(grab_.token, "***");
+            return text.Replace(grab_.token, "***").Replace(UrlEncoder.EncodeUrlString(grab_.token), "***");
         }
 
         private string session_id_ = "1";
