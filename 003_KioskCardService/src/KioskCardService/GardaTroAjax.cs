@@ -173,9 +173,10 @@ namespace KioskCardService
                     // The logs get the result with the token masked.
                     JObject logged_result = JObject.FromObject(data_out_);
                     logged_result["gardatro_token"] = string.IsNullOrEmpty(data_out_.gardatro_token) ? "" : "********";
-                    eps_log_.Write(logged_result.ToString(Newtonsoft.Json.Formatting.None));
+                    string logged_txt = logged_result.ToString(Newtonsoft.Json.Formatting.None);
+                    eps_log_.Write(logged_txt);
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "POST Result Data:");
-                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_result.ToString(Newtonsoft.Json.Formatting.None));
+                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_txt);
                     // The redirect addresses arrive URL-encoded and must be decoded before they
                     // are used as post targets.
                     config_.postURIEPSuccess = UrlEncoder.DecodeUrlString(grab_.successRedirect);

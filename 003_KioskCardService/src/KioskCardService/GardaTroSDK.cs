@@ -154,10 +154,11 @@ namespace KioskCardService
                     // The logs get the result with the token masked.
                     JObject logged_result = JObject.FromObject(data_out_);
                     logged_result["gardatro_token"] = String.IsNullOrEmpty(data_out_.gardatro_token) ? "" : "****";
-                    eps_log_.Write(logged_result.ToString(Formatting.None));
+                    string logged_txt = logged_result.ToString(Formatting.None);
+                    eps_log_.Write(logged_txt);
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "POST Result Data:");
-                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_result.ToString(Formatting.None));
+                    kcs_log_.AppendString(VerboseLevel.verboseLog, logged_txt);
 
                     // The success and failure URLs come per sale from the grab's redirects. Plain
                     // assignment to postAdditionalParams drops what the start post carried.
