@@ -50,10 +50,10 @@ namespace SetupDralano
                 Console.WriteLine("checking folders....");
                 Thread.Sleep(3000);
 
-                DirectoryInfo di1 = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
+                DirectoryInfo commonData = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData));
 
-                string path = di1.FullName + @"\GardaTro";
-                string tools = di1.FullName + @"\GardaTro\Eptools";
+                string path = commonData.FullName + @"\GardaTro";
+                string tools = commonData.FullName + @"\GardaTro\Eptools";
                 if (Directory.Exists(path))
                 {
 
@@ -62,7 +62,7 @@ namespace SetupDralano
                 {
                     try
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(path);
+                        Directory.CreateDirectory(path);
                         DirectorySecurity dSecurity = Directory.GetAccessControl(path);
 
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -78,7 +78,7 @@ namespace SetupDralano
                         Directory.SetAccessControl(path, dSecurity);
 
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Console.WriteLine("Could not create Permission path folder . .press ENTER to exit");
                         Console.ReadLine();
@@ -95,7 +95,7 @@ namespace SetupDralano
                 {
                     try
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(path);
+                        Directory.CreateDirectory(path);
                         DirectorySecurity dSecurity = Directory.GetAccessControl(path);
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                         dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
@@ -111,7 +111,7 @@ namespace SetupDralano
 
 
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Console.WriteLine("Could not create Permission path folder . .press ENTER to exit");
                         Console.ReadLine();
@@ -126,7 +126,7 @@ namespace SetupDralano
                 {
                     try
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(tools);
+                        Directory.CreateDirectory(tools);
                         DirectorySecurity dSecurity = Directory.GetAccessControl(tools);
                         SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                         dSecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadData |
@@ -141,7 +141,7 @@ namespace SetupDralano
                         Directory.SetAccessControl(tools, dSecurity);
 
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Console.WriteLine("Could not create tools path path folder . .press ENTER to exit");
                         Console.ReadLine();
@@ -153,7 +153,6 @@ namespace SetupDralano
                 Thread.Sleep(2000);
                 
                 string sSource;
-                string sEvent;
                 string sLog;
 
                 sSource = "GardaTro Verifone MiddlewWare";
@@ -163,9 +162,9 @@ namespace SetupDralano
                 Console.WriteLine("Removing Inner tools folder");
                 Thread.Sleep(2000);
                 
-                string todelete2 = System.IO.Path.Combine(tools, "eptools");
+                string innerTools = System.IO.Path.Combine(tools, "eptools");
                 try {
-                    EraseDirectory(todelete2, true);
+                    EraseDirectory(innerTools, true);
                 }
                 catch (Exception)
                 {
@@ -181,9 +180,9 @@ namespace SetupDralano
                 try
                 {
                     string toDownload = "https://downloads.example/deploy/SetupVerifoneDrivers/Result_USB_log.zip";
-                    string download1 = System.IO.Path.Combine(tools, "result.zip");
+                    string zipPath = System.IO.Path.Combine(tools, "result.zip");
                     WebClient myWebClient = new WebClient();
-                    myWebClient.DownloadFile(toDownload, download1);
+                    myWebClient.DownloadFile(toDownload, zipPath);
                 }
                 catch (Exception ef)
                 {
@@ -195,8 +194,8 @@ namespace SetupDralano
                 Thread.Sleep(2000);
                 
                 try {
-                   string download2 = System.IO.Path.Combine(tools, "result.zip");
-                   System.IO.Compression.ZipFile.ExtractToDirectory(download2, tools);
+                   string zipPath = System.IO.Path.Combine(tools, "result.zip");
+                   System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, tools);
                 }
                 catch (Exception er)
                 {
@@ -210,13 +209,13 @@ namespace SetupDralano
                 Thread.Sleep(3000);
 
                 
-                string otyp = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\VerifoneUnifiedDriverInstaller64.saw");
-                string inst = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\");
-                string cmd1 = "rename \"" + otyp + "\" VerifoneUnifiedDriverInstaller64.msi";
-                string inst1 = System.IO.Path.Combine(tools, "cert.bat");
+                string driverSaw = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\VerifoneUnifiedDriverInstaller64.saw");
+                string driverFolder = System.IO.Path.Combine(tools, "eptools\\VerifoneUSBDrivers\\64\\");
+                string renameCommand = "rename \"" + driverSaw + "\" VerifoneUnifiedDriverInstaller64.msi";
+                string certScript = System.IO.Path.Combine(tools, "cert.bat");
                 try
                 {
-                    System.IO.File.WriteAllText(inst1, cmd1);                   
+                    System.IO.File.WriteAllText(certScript, renameCommand);                   
                 }
                 catch (Exception err)
                 {
@@ -227,17 +226,14 @@ namespace SetupDralano
                 Console.WriteLine("Executing USB driver script....");
                 Thread.Sleep(3000);
                 
-                string extys = System.IO.Path.Combine(tools, "cert.bat");
-                string excmd = runuCommand(extys);
-                Console.Write(excmd);
+                Console.Write(RunCommand(certScript));
 
                 Thread.Sleep(3000);
                 Console.WriteLine("install silent USB drivers...");
                 Thread.Sleep(3000);
                 
-                string instudr = System.IO.Path.Combine(inst, "silent_install.bat");
-                string inst_cmd = runuCommand(instudr);
-                Console.Write(inst_cmd);
+                string silentInstallScript = System.IO.Path.Combine(driverFolder, "silent_install.bat");
+                Console.Write(RunCommand(silentInstallScript));
                 Thread.Sleep(3000);
                 Console.WriteLine("setup completed ...press any key to exit...Remember to REBOOT before doing LIVE transactions");
                 Console.ReadLine();
@@ -264,7 +260,7 @@ namespace SetupDralano
             Directory.Delete(folderPath);
             return true;
         }
-        private static String runuCommand(string pth)
+        private static String RunCommand(string pth)
         {
             using (Process process = new Process())
             {
