@@ -23,8 +23,6 @@ namespace GardaTroService
 
 			public static string DecryptStreamDataIn(byte[] sDataIn, string sEndOfStream)
 			{
-				AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
-
 				byte[] iv = new byte[16];
 
 				Buffer.BlockCopy(sDataIn, 0, iv, 0, 16);
@@ -46,15 +44,11 @@ namespace GardaTroService
 
 				end_of_json_index += sEndOfStream.Length; //gets max string length
 
-				myAes.Dispose();
-
 				return decrypted_data.Substring(0, end_of_json_index);
 			}
 
 			public static string DecryptBlockDataIn(byte[] sDataIn)
 			{
-				AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
-
 				byte[] iv = new byte[16];
 
 				Buffer.BlockCopy(sDataIn, 0, iv, 0, 16);
@@ -62,8 +56,6 @@ namespace GardaTroService
 				byte[] encrypted = new byte[sDataIn.Length - 16];
 
 				Buffer.BlockCopy(sDataIn, 16, encrypted, 0, sDataIn.Length - 16);
-
-				myAes.Dispose();
 
 				return DecryptStringFromBytes_Aes(encrypted, GetSecurityKey(), iv);
 			}
@@ -77,8 +69,6 @@ namespace GardaTroService
 				AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
 
 				myAes.GenerateIV();
-
-				byte[] IV = myAes.IV;
 
 				byte[] encrypted = CTREncryptBytes(Encoding.UTF8.GetBytes(sDataOut), GetSecurityKey(), myAes.IV);
 
@@ -216,7 +206,7 @@ namespace GardaTroService
 
 			////////////////////////////////////////////////////////////////////////////////////////////////////////////
 
-			private static byte[] AESEnrypt(byte[] key, byte[] plainBytes)
+			private static byte[] AESEncrypt(byte[] key, byte[] plainBytes)
 			{
 				byte[] encrypted;
 
@@ -250,7 +240,7 @@ namespace GardaTroService
 
 						Buffer.BlockCopy(plainBytes, i, subNewByte, 0, 16);
 
-						byte[] encryptednonce = AESEnrypt(key, iv);
+						byte[] encryptednonce = AESEncrypt(key, iv);
 
 						IncrementAtIndex(iv, 15);
 
@@ -262,7 +252,7 @@ namespace GardaTroService
 
 						Buffer.BlockCopy(plainBytes, i, subNewByte, 0, plainBytes.Length - i);
 
-						byte[] encryptednonce = AESEnrypt(key, iv);
+						byte[] encryptednonce = AESEncrypt(key, iv);
 
 						Buffer.BlockCopy(XOR(subNewByte, encryptednonce), 0, newByte, i, plainBytes.Length - i);
 					}

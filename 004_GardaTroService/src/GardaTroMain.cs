@@ -36,10 +36,8 @@ namespace GardaTroService
 
 		public void MainThread(object gardatro_main)
 		{
-			GardaTroMain main = gardatro_main as GardaTroMain;
-
 			log_.Write("Initialize Pipe.");
-			pipe_ = new NamedPipe(main.log_);
+			pipe_ = new NamedPipe(log_);
 
 			while (true)
 			{
