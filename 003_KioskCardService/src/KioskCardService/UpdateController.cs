@@ -66,7 +66,7 @@ namespace KioskCardService
         /// <returns></returns>
         public List<UpdateItemType> DoUpdate()
         {
-            const int currentServiceVersion = 239020;
+            const int currentServiceVersion = KioskConstants.SERVICE_VERSION;
 
             m_remote = new VersionInfo(m_config.infoURIVersionFile, m_log);
             List<UpdateItem> updateItems = new List<UpdateItem>();
@@ -314,9 +314,9 @@ namespace KioskCardService
             public override bool InstallUpdatePackage()
             {
                 m_log.AppendString(VerboseLevel.verboseLog, "Setting service update start timer (10 seconds)...");
-                System.Timers.Timer m_serviceUpdateStart = new System.Timers.Timer(10000);
-                m_serviceUpdateStart.Elapsed += OnUpdateTick;
-                m_serviceUpdateStart.Enabled = true;
+                System.Timers.Timer serviceUpdateStart = new System.Timers.Timer(10000);
+                serviceUpdateStart.Elapsed += OnUpdateTick;
+                serviceUpdateStart.Enabled = true;
                 return true;
             }
 

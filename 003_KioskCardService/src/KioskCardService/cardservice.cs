@@ -193,7 +193,7 @@ namespace KioskCardService
 				// after this block run either way.
 				m_log.verboseLevel = m_config.verboseLevel;
 
-				m_log.AppendString(VerboseLevel.alwaysLog, "Service startup beginning. Service starting with version: " + 239020.ToString());
+				m_log.AppendString(VerboseLevel.alwaysLog, "Service startup beginning. Service starting with version: " + KioskConstants.SERVICE_VERSION.ToString());
 
 				m_log.AppendString(VerboseLevel.alwaysLog, "Config file present and valid, starting up!");
 
@@ -651,7 +651,7 @@ namespace KioskCardService
                     m_log.AppendString(VerboseLevel.verboseLog, "GardaTro Check For Update");
                     // Only gardaTroMode exactly "TEST" passes true. Any other value, including
                     // other casing, passes false.
-                    GardaTroUpdate epUpdateController = new GardaTroUpdate(this.m_config.gardaTroMode == "TEST"? true: false, m_log);
+                    GardaTroUpdate epUpdateController = new GardaTroUpdate(this.m_config.gardaTroMode == "TEST", m_log);
                     epUpdateController.CheckForUpdate();
                     if (epUpdateController.RebootRequired)
                     {
@@ -952,9 +952,9 @@ namespace KioskCardService
 					m_resetTimer.Enabled = true;
 				}
 			}
-			catch (Exception la)
+			catch (Exception ex)
 			{
-				m_log.AppendString(VerboseLevel.alwaysLog, "...caught exception during scanning process: " + la.ToString() + " Reset timer set for " + m_config.scanResetTick + " ms.");
+				m_log.AppendString(VerboseLevel.alwaysLog, "...caught exception during scanning process: " + ex.ToString() + " Reset timer set for " + m_config.scanResetTick + " ms.");
 
 				m_resetTimer.Enabled = true;
 			}

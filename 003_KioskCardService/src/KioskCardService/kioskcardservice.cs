@@ -514,10 +514,10 @@ namespace KioskCardService
                 // so every failure yields exactly one retry 30 seconds later, and the retries
                 // continue until a post succeeds. Elapsed fires on a thread-pool thread, not on
                 // the thread that called StartPost.
-                m_retryTimer = new System.Timers.Timer(30000);
+                m_retryTimer = new System.Timers.Timer(KioskConstants.maintModeRetryTick);
                 m_retryTimer.Elapsed += OnRetryTick;
                 m_retryTimer.Enabled = true;
-                m_log.AppendString(VerboseLevel.verboseLog, "Maintenance mode post failed, see exception above! Retry timer set for " + (30000).ToString() + " milliseconds!");
+                m_log.AppendString(VerboseLevel.verboseLog, "Maintenance mode post failed, see exception above! Retry timer set for " + KioskConstants.maintModeRetryTick.ToString() + " milliseconds!");
             }
         }
 

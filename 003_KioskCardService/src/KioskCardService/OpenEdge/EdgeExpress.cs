@@ -97,8 +97,8 @@ namespace KioskCardService.OpenEdge
                     GetRcmPortXml();
                     http_request_ = this.host_ + this.port_ + this.uri_initialize_ + UrlEncoder.EncodeUrlString(xml_request.OuterXml);
 
-                    var post_task = new KioskEPResult();
-                    post_task.StartPost(config_, log_);
+                    var ep_result = new KioskEPResult();
+                    ep_result.StartPost(config_, log_);
 
                     log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::EdgeExpress Ready!");
 
@@ -264,9 +264,9 @@ namespace KioskCardService.OpenEdge
                     {
                         log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::HttpRequest Transaction Approved!");
 
-                        var task = new KioskEPSuccess();
-                        task.StartPost(config_, log_);
-                        if (task.PostSuccess())
+                        var ep_success = new KioskEPSuccess();
+                        ep_success.StartPost(config_, log_);
+                        if (ep_success.PostSuccess())
                         {
                             log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::HttpRequest Result POST Successfully!");
                             return true;
@@ -284,8 +284,8 @@ namespace KioskCardService.OpenEdge
                     {
                         log_.AppendString(VerboseLevel.alwaysLog, "OpenEdge::HttpRequest Transaction Failure!");
 
-                        var task = new KioskEPFailure();
-                        task.StartPost(config_, log_);
+                        var ep_failure = new KioskEPFailure();
+                        ep_failure.StartPost(config_, log_);
                         return false;
                     }
                 }
@@ -330,8 +330,8 @@ namespace KioskCardService.OpenEdge
             // append error message to post-additional-params
             config_.postAdditionalParams += "&edge_response=" + UrlEncoder.EncodeUrlString(message);
 
-            var task = new KioskEPFailure();
-            task.StartPost(config_, log_);
+            var ep_failure = new KioskEPFailure();
+            ep_failure.StartPost(config_, log_);
         }
 
         private string MaskToken(string text)

@@ -44,8 +44,8 @@ namespace KioskCardService.OpenEdge
                     config_.postURIEPSuccess = UrlEncoder.DecodeUrlString(grab_.successRedirect);
                     config_.postURIEPFailure = UrlEncoder.DecodeUrlString(grab_.failRedirect);
 
-                    var post_task = new KioskEPResult();
-                    post_task.StartPost(config_, log_);
+                    var ep_result = new KioskEPResult();
+                    ep_result.StartPost(config_, log_);
 
                     log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::MeetInTheCloud Ready!");
 
@@ -121,7 +121,7 @@ namespace KioskCardService.OpenEdge
 
                     http_request.Headers.Add("Authorization", encodedAuthToken);
                     http_request.Headers.Add("X-GP-Partner-App-Name", "Norrimex Kiosk");
-                    http_request.Headers.Add("X-GP-Request-App-Version", 239020.ToString());
+                    http_request.Headers.Add("X-GP-Request-App-Version", KioskConstants.SERVICE_VERSION.ToString());
                     http_request.Headers.Add("X-GP-Api-Key", grab_.token);
                     http_request.Headers.Add("X-GP-Version", "2021-04-08");
                     http_request.Headers.Add("X-GP-Target-Device", "cedevice::" + config_.openEdgeCloudId);
@@ -150,9 +150,9 @@ namespace KioskCardService.OpenEdge
                     {
                         log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::HttpRequest Transaction Approved!");
 
-                        var task = new KioskEPSuccess();
-                        task.StartPost(config_, log_);
-                        if (task.PostSuccess())
+                        var ep_success = new KioskEPSuccess();
+                        ep_success.StartPost(config_, log_);
+                        if (ep_success.PostSuccess())
                         {
                             log_.AppendString(VerboseLevel.verboseLog, "OpenEdge::HttpRequest Result POST Successfully!");
                             return true;
@@ -170,8 +170,8 @@ namespace KioskCardService.OpenEdge
                     {
                         log_.AppendString(VerboseLevel.alwaysLog, "OpenEdge::HttpRequest Transaction Failure!");
 
-                        var task = new KioskEPFailure();
-                        task.StartPost(config_, log_);
+                        var ep_failure = new KioskEPFailure();
+                        ep_failure.StartPost(config_, log_);
                         return false;
                     }
                 }
@@ -201,8 +201,8 @@ namespace KioskCardService.OpenEdge
             // append error message to post-additioanl-params
             config_.postAdditionalParams += "&edge_response=" + UrlEncoder.EncodeUrlString(message);
 
-            var task = new KioskEPFailure();
-            task.StartPost(config_, log_);
+            var ep_failure = new KioskEPFailure();
+            ep_failure.StartPost(config_, log_);
         }
 
         // define structs required for service request
