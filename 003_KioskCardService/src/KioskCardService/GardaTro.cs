@@ -55,7 +55,7 @@ namespace KioskCardService
           log.AppendString( VerboseLevel.verboseLog, "GardaTro Check For Update" );
           // Any value of gardaTroMode other than exactly "TEST" selects live mode, here and in the
           // config file and launch path below.
-          GardaTroUpdate gardaTroUpdate = new GardaTroUpdate( config.gardaTroMode == "TEST" ? true : false, log );
+          GardaTroUpdate gardaTroUpdate = new GardaTroUpdate( config.gardaTroMode == "TEST", log );
           gardaTroUpdate.CheckForUpdate();
 
           log.AppendString( VerboseLevel.verboseLog, "GardaTro Generate Config File" );

@@ -140,7 +140,7 @@ namespace KioskCardService
                     XmlNode nodeTxEventTyp = sdk_xml.SelectSingleNode("//WidgetArgs/TxEventTyp");
                     // Approved only when the text is exactly "TxApproved"; a missing node leaves
                     // the default value.
-                    if (nodeTxEventTyp != null) { data_out_.transaction_approved = nodeTxEventTyp.InnerText == "TxApproved" ? true : false; }
+                    if (nodeTxEventTyp != null) { data_out_.transaction_approved = nodeTxEventTyp.InnerText == "TxApproved"; }
                     // An approval carries the terminal's approval event type, as in the SDK sale.
                     if (data_out_.transaction_approved) { data_out_.event_type = (int)EventType.evtTransAppr; }
                     XmlNode nodeApprovedAmt = sdk_xml.SelectSingleNode("//WidgetArgs/ApprovedAmt");
@@ -166,7 +166,7 @@ namespace KioskCardService
                     eps_log_.Write("Retrieve Log.");
                     // Base64 of the UTF-8 text keeps line breaks and quotes out of the JSON and
                     // the encoded post; entries written after this point are not included.
-                    data_out_.service_log = Convert.ToBase64String(Encoding.UTF8.GetBytes(eps_log_.Read())); ;
+                    data_out_.service_log = Convert.ToBase64String(Encoding.UTF8.GetBytes(eps_log_.Read()));
 
                     eps_log_.Write("Serialize Data Out.");
                     string ep_result = JsonConvert.SerializeObject(data_out_);
@@ -187,9 +187,9 @@ namespace KioskCardService
                     config_.postAdditionalParams += "&ep_result=" + UrlEncoder.EncodeUrlString(ep_result);
 
                     eps_log_.Write("POST Success/Failure.");
-                    // data_out_.event_type starts at -1 and is 7 for an approved answer; only the
-                    // value 7 takes the success post, every other value takes the failure post.
-                    if (data_out_.event_type == 7)
+                    // data_out_.event_type starts at -1 and is evtTransAppr for an approved answer;
+                    // only that value takes the success post, every other value the failure post.
+                    if (data_out_.event_type == (int)EventType.evtTransAppr)
                     {
                         kcs_log_.AppendString(VerboseLevel.verboseLog, "GardaTroAjax::Launch(): Transaction Approved!");
                         KioskEPSuccess kep_success = new KioskEPSuccess();
@@ -262,8 +262,7 @@ namespace KioskCardService
         private bool Authenticate(ref string session_key) 
         {
 
-            JObject post_auth = new JObject();
-            post_auth = JObject.FromObject(new
+            JObject post_auth = JObject.FromObject(new
             {
                 account_code = data_in_.account_code,
                 token = data_in_.token

@@ -459,7 +459,7 @@ namespace KioskCardService
 						{
 							log.AppendString(VerboseLevel.verboseLog, @"GardaTro Set Browser Emulation IE 11 edge mode for 32-bit on 64-bit");
 
-							emulation_x32.SetValue( GARDATRO_WEB_APPLICATION, (Int32)0x2AF9, RegistryValueKind.DWord );
+							emulation_x32.SetValue( GARDATRO_WEB_APPLICATION, 0x2AF9, RegistryValueKind.DWord );
 						}
 	
 						emulation_x32.Close();
@@ -476,7 +476,7 @@ namespace KioskCardService
 						{
 							log.AppendString(VerboseLevel.verboseLog, @"GardaTro Set Browser Emulation IE 11 edge mode for 32-bit or 64-bit");
 
-							emulation_x64.SetValue( GARDATRO_WEB_APPLICATION, (Int32)0x2AF9, RegistryValueKind.DWord );
+							emulation_x64.SetValue( GARDATRO_WEB_APPLICATION, 0x2AF9, RegistryValueKind.DWord );
 						}
 	
 						emulation_x64.Close();

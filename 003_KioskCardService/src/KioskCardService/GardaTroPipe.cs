@@ -171,39 +171,39 @@ namespace KioskCardService
         }
         public bool PeekForReady()
         {
-            bool bDataAvaialble = true;
+            bool bDataAvailable = true;
             bool bReturnCode = false;
 
-            while (bDataAvaialble)
+            while (bDataAvailable)
             {
                 byte[] availableBytes = new byte[5];
-                uint a = 0, b = 0, c = 0;
+                uint nBytesRead = 0, nBytesAvail = 0, nBytesLeft = 0;
 
-                if (NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 5, ref a, ref b, ref c)) 
+                if (NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 5, ref nBytesRead, ref nBytesAvail, ref nBytesLeft)) 
                 {
                     string sPeekStr = UTF8Encoding.UTF8.GetString(availableBytes, 0, availableBytes.Length);
                     if (sPeekStr.ToUpper().Equals("READY"))
                     {
                         SwipePipeServer.Read(availableBytes,0,5);
                         bReturnCode = true;
-                        bDataAvaialble = false; 
+                        bDataAvailable = false; 
                     }
                     else if (sPeekStr.ToUpper().Equals("ERROR"))
                     {
                         SwipePipeServer.Read(availableBytes, 0, 5);
                         bReturnCode = false;
-                        bDataAvaialble = false;
+                        bDataAvailable = false;
                     }
-                    else if (a == 5)
+                    else if (nBytesRead == 5)
                     {
                         // Any other word is no answer.
-                        bDataAvaialble = false;
+                        bDataAvailable = false;
                     }
                 }
                 else
                 {
                     // The client has closed the pipe.
-                    bDataAvaialble = false;
+                    bDataAvailable = false;
                 }
                 Thread.Sleep(1000);
             }
@@ -212,13 +212,13 @@ namespace KioskCardService
         public void Wait()
         {
             // Poll for information from Pipe
-            bool bDataAvaialble = false;
+            bool bDataAvailable = false;
 
-            while (!bDataAvaialble)
+            while (!bDataAvailable)
             {
                 byte[] availableBytes = new byte[4];
-                uint a = 0, b = 0, c = 0;
-                bDataAvaialble = NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 4, ref a, ref b, ref c) && b > 0;
+                uint nBytesRead = 0, nBytesAvail = 0, nBytesLeft = 0;
+                bDataAvailable = NativeWin32.PeekNamedPipe(SwipePipeServer.SafePipeHandle, availableBytes, 4, ref nBytesRead, ref nBytesAvail, ref nBytesLeft) && nBytesAvail > 0;
                 Thread.Sleep(1000);
             }
         }
@@ -284,7 +284,7 @@ namespace KioskCardService
             try
             {
                 System.Xml.XmlDocument xmlDataToSwipe = new System.Xml.XmlDocument();
-                System.Xml.XmlNode nodeSwipeDataOutRoot = (System.Xml.XmlNode)xmlDataToSwipe.CreateElement(SWIPE_DATA_OUT);
+                System.Xml.XmlNode nodeSwipeDataOutRoot = xmlDataToSwipe.CreateElement(SWIPE_DATA_OUT);
                 xmlDataToSwipe.AppendChild(nodeSwipeDataOutRoot);
                 // AccountCode
                 System.Xml.XmlNode nodeAccountCode = xmlDataToSwipe.CreateElement(ACCOUNT_CODE);

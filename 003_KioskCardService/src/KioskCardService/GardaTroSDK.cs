@@ -59,23 +59,22 @@ namespace KioskCardService
                     config_.postURIEPFailure = UrlEncoder.DecodeUrlString(grab_.failRedirect);
                     config_.postAdditionalParams = "";
 
-                    string refidstr = grab_.refId;
-                    string trackeridstr = "";
+                    string data_ref_id = grab_.refId;
+                    string data_tracker_id = "";
                     // refId may carry the tracker id after a 'T': "1234T56" gives ref id "1234"
                     // and tracker id 56. Any piece after a second 'T' is dropped.
-                    int n = refidstr.IndexOf("T");
-                    if(n >= 0)
+                    if(data_ref_id.IndexOf("T") >= 0)
                     {
-                        string[] splitstr = refidstr.Split('T');
-                        refidstr = splitstr[0];
-                        trackeridstr = splitstr[1];
+                        string[] ref_id_split = data_ref_id.Split('T');
+                        data_ref_id = ref_id_split[0];
+                        data_tracker_id = ref_id_split[1];
                     }
 
                     data_in_.environment = grab_.environment;
                     data_in_.account_code = grab_.account;
                     data_in_.token = grab_.token;
                     data_in_.merchant_id = grab_.merchant;
-                    data_in_.ref_id = refidstr;
+                    data_in_.ref_id = data_ref_id;
                     data_in_.first_name = grab_.firstName;
                     data_in_.last_name = grab_.lastName;
                     data_in_.address_1 = grab_.addr1;
@@ -89,7 +88,7 @@ namespace KioskCardService
                     data_in_.test_mode = grab_.environment.Contains("TEST");
                     // Without a 'T' in refId the tracker id is empty and stays 0.
                     int tracker_id;
-                    Int32.TryParse(trackeridstr, out tracker_id);
+                    Int32.TryParse(data_tracker_id, out tracker_id);
                     data_in_.tracker_id = tracker_id;
 
                     kcs_log_.AppendString(VerboseLevel.verboseLog, "Environment : " + data_in_.environment);
@@ -150,7 +149,7 @@ namespace KioskCardService
                     data_out_.service_log = Convert.ToBase64String(Encoding.UTF8.GetBytes(eps_log_.Read()));
 
                     eps_log_.Write("Serialize Data Out.");
-                    string jason_txt = JsonConvert.SerializeObject(data_out_);
+                    string json_txt = JsonConvert.SerializeObject(data_out_);
                     // The logs get the result with the token masked.
                     JObject logged_result = JObject.FromObject(data_out_);
                     logged_result["gardatro_token"] = String.IsNullOrEmpty(data_out_.gardatro_token) ? "" : "****";
@@ -167,7 +166,7 @@ namespace KioskCardService
                     config_.postAdditionalParams = "&tracker_id="+ data_out_.tracker_id;
                     // Result example: "&tracker_id=56&ep_result=" followed by the URL-encoded
                     // JSON.
-                    config_.postAdditionalParams += ("&ep_result=" + UrlEncoder.EncodeUrlString(jason_txt));
+                    config_.postAdditionalParams += ("&ep_result=" + UrlEncoder.EncodeUrlString(json_txt));
 
                     eps_log_.Write("POST Success/Failure.");
                     if (data_out_.event_type == (int)EventType.evtTransAppr)

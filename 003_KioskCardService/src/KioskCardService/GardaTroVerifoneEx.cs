@@ -133,7 +133,7 @@ namespace KioskCardService
            purchDetails.RPGUID = "";
            purchDetails.ServiceDesc = "";
 
-           string Request = "https://localhost:8031/VerifoneSVC/service/GetEmvJson?" + 
+           string request = "https://localhost:8031/VerifoneSVC/service/GetEmvJson?" + 
               "SessKey=" + session_key + 
               "&AcctHolderJson=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(person)) +
               "&EndCustJson=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(person)) + 
@@ -141,9 +141,9 @@ namespace KioskCardService
               "&MerchID=" + data_in_.merchant_id + 
               "&Amount=" + UrlEncoder.EncodeUrlString(JsonConvert.SerializeObject(amount));
 
-           log_.AppendString(VerboseLevel.verboseLog, "Verifone EMV request: " + Request);
+           log_.AppendString(VerboseLevel.verboseLog, "Verifone EMV request: " + request);
 
-           string sResponse = VerifoneRequest(Request);
+           string sResponse = VerifoneRequest(request);
 
                   // The reply is hex text, which may be wrapped in quotes. The quotes are removed
                   // before decoding.

@@ -395,7 +395,7 @@ namespace KioskCardService
                 AddInsCardXml(build, query, config);
             }
             build.WriteEndElement();
-            return w.ToString(); ;
+            return w.ToString();
         }
         private void AddLicenseXml(XmlTextWriter build, KioskQuery query)
         {
